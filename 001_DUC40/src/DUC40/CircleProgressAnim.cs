@@ -1,0 +1,260 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+using Annotations;
+using App;
+
+namespace DUC40
+{
+	/// <summary>
+	/// Draws a ring of nine spokes onto a Graphics the caller supplies. It is not a control, so the
+	/// owner must repaint when AnimUpdate fires.
+	/// </summary>
+	public class CircleProgressAnim : IDisposable
+	{
+		private const double FullCircle = 360d;
+		private const double HalfCircle = 180d;
+		private const int SpokeCount = 9;
+		private const int InnerRadius = 6;
+		private const int SpokeWidth = 4;
+		private const int OuterRadius = 7;
+
+		private bool isDisposed;
+		private Timer timer;
+		private int frameIndex;
+		private Color[] spokeColors;
+		private double[] spokeAngles;
+		private EventHandler animUpdate;
+		private Color circleColor = Palette.AccentColor;
+
+		public bool Enabled
+		{
+			get
+			{
+				return timer != null && timer.Enabled;
+			}
+			set
+			{
+				// The timer starts before ComputeColors because GetColors shades only while
+				// timer.Enabled is true. Swapping these two lines would leave every spoke fully
+				// opaque.
+				if (value)
+				{
+					if (timer != null)
+					{
+						timer.Start();
+					}
+					frameIndex = 0;
+					this.ComputeColors();
+					return;
+				}
+				if (timer != null)
+				{
+					timer.Stop();
+				}
+			}
+		}
+
+		public Color CircleColor
+		{
+			get
+			{
+				return circleColor;
+			}
+			set
+			{
+				circleColor = value;
+				this.ComputeColors();
+			}
+		}
+
+		public event EventHandler AnimUpdate
+		{
+			// Lock-free add: retry until no other thread has replaced the delegate between the
+			// read and the swap.
+			add
+			{
+				EventHandler eventHandler = animUpdate;
+				EventHandler eventHandler2;
+				do
+				{
+					eventHandler2 = eventHandler;
+					EventHandler value2 = (EventHandler)(object)Delegate.Combine((Delegate)eventHandler2, (Delegate)value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref animUpdate, value2, eventHandler2);
+				}
+				while ((object)eventHandler != (object)eventHandler2);
+			}
+			remove
+			{
+				EventHandler eventHandler = animUpdate;
+				EventHandler eventHandler2;
+				do
+				{
+					eventHandler2 = eventHandler;
+					EventHandler value2 = (EventHandler)(object)Delegate.Remove((Delegate)eventHandler2, (Delegate)value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref animUpdate, value2, eventHandler2);
+				}
+				while ((object)eventHandler != (object)eventHandler2);
+			}
+		}
+
+		public CircleProgressAnim()
+		{
+			timer = new Timer();
+			timer.Interval = 80;
+			timer.Tick += new EventHandler(OnTimerTick);
+			// Colours are computed after the timer exists because ComputeColors reads
+			// timer.Enabled, which is false here, so the spokes start unshaded.
+			this.ComputeColors();
+			this.ComputeAngles();
+		}
+
+		~CircleProgressAnim()
+		{
+			Dispose(false);
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize((object)this);
+		}
+
+		protected virtual void Dispose(bool isDisposing)
+		{
+			// Only an explicit Dispose releases resources; the finalizer path does nothing.
+			if (!isDisposed & isDisposing)
+			{
+				isDisposed = true;
+				if (timer != null)
+				{
+					timer.Stop();
+					timer.Dispose();
+				}
+				animUpdate = null;
+				timer = null;
+				spokeColors = null;
+				spokeAngles = null;
+			}
+		}
+
+		public void PaintThis(Graphics g, Rectangle bounds)
+		{
+			if (isDisposed)
+			{
+				return;
+			}
+			try
+			{
+				// The centre sits one pixel above the middle of bounds.
+				PointF center = new PointF((float)(bounds.X + bounds.Width / 2), (float)(bounds.Y + bounds.Height / 2 - 1));
+				g.SmoothingMode = SmoothingMode.HighQuality;
+				// Starting at frameIndex shifts which angle gets spokeColors[0], so the shading
+				// pattern steps around the ring one spoke per tick.
+				int num = frameIndex;
+				for (int i = 0; i < 9; i++)
+				{
+					num %= 9;
+					this.DrawSpoke(g, this.GetSpokePoint(center, 6, spokeAngles[num]), this.GetSpokePoint(center, 7, spokeAngles[num]), spokeColors[i], 4);
+					num++;
+				}
+			}
+			catch (Exception e)
+			{
+				ErrorLog.A(e);
+			}
+		}
+
+		private PointF GetSpokePoint(PointF center, int radius, double angle)
+		{
+			// Converts degrees to radians: 90 gives about 1.5708.
+			double num = 3.141592653589793 * angle / HalfCircle;
+			return new PointF(center.X + (float)radius * (float)Math.Cos(num), center.Y + (float)radius * (float)Math.Sin(num));
+		}
+
+		private void ComputeAngles()
+		{
+			spokeAngles = this.GetAngles(9);
+		}
+
+		private double[] GetAngles(int count)
+		{
+			double[] array = new double[count];
+			double num = 360.0 / (double)count;
+			for (int i = 0; i < count; i++)
+			{
+				// For 9 spokes the angles are 40, 80, …, 360. The first spoke is at 40, not 0.
+				array[i] = ((i != 0) ? (array[i - 1] + num) : num);
+			}
+			return array;
+		}
+
+		private void DrawSpoke(Graphics graphics, PointF start, PointF end, Color color, int width)
+		{
+			using (Pen pen = new Pen((Brush)new SolidBrush(color), (float)width))
+			{
+				pen.StartCap = LineCap.Round;
+				pen.EndCap = LineCap.Round;
+				graphics.DrawLine(pen, start, end);
+			}
+		}
+
+		private Color WithAlpha(Color color, int alpha)
+		{
+			int r = color.R;
+			int g = color.G;
+			int blue = color.B;
+			return Color.FromArgb(alpha, Math.Min(r, 255), Math.Min(g, 255), Math.Min(blue, 255));
+		}
+
+		private void ComputeColors()
+		{
+			spokeColors = this.GetColors(circleColor, timer.Enabled, 9);
+		}
+
+		private Color[] GetColors(Color color, bool shade, int shadedCount)
+		{
+			Color[] array = new Color[9];
+			byte b2 = 28;
+			byte b3 = 0;
+			for (int i = 0; i < 9; i++)
+			{
+				if (shade)
+				{
+					// With shadedCount 9, only index 0 keeps full alpha. The rest get alpha 28,
+					// 56, …, 224, and 8 × 28 stays under 255.
+					if (i == 0 || i < 9 - shadedCount)
+					{
+						array[i] = color;
+						continue;
+					}
+					b3 += b2;
+					if (b3 > byte.MaxValue)
+					{
+						b3 = byte.MaxValue;
+					}
+					array[i] = this.WithAlpha(color, (int)b3);
+				}
+				else
+				{
+					array[i] = color;
+				}
+			}
+			return array;
+		}
+
+		private void OnTimerTick(object sender, EventArgs e)
+		{
+			if (!isDisposed)
+			{
+				// The frame wraps at the spoke count, so it stays a valid start index in 0..8.
+				frameIndex = (frameIndex + 1) % 9;
+				if (animUpdate != null)
+				{
+					animUpdate((object)this, EventArgs.Empty);
+				}
+			}
+		}
+	}
+}

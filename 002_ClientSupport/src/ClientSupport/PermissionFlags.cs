@@ -1,0 +1,15 @@
+using System;
+
+namespace ClientSupport
+{
+    [Flags]
+    internal enum PermissionFlags : uint
+    {
+        None = 0,
+        Bit0 = 1 << 0,
+        Bit1 = 1 << 1,
+        Bit2 = 1 << 2,
+        Bit1Alias = Bit1,
+        Bit2Alias = Bit2,
+    }
+}
