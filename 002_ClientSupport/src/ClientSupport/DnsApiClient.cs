@@ -109,7 +109,7 @@ namespace ClientSupport
                 }
                 else
                 {
-                    c.a("Alternate (UDP) IP detection failed; falling back to HTTP echo.");
+                    Logger.Info("Alternate (UDP) IP detection failed; falling back to HTTP echo.");
                     return Echo(client, out remoteIpAddress);
                 }
             }
@@ -121,7 +121,7 @@ namespace ClientSupport
                 }
                 else
                 {
-                    c.a("Primary (HTTP) IP detection failed; falling back to UDP dig.");
+                    Logger.Info("Primary (HTTP) IP detection failed; falling back to UDP dig.");
                     return Ipcast(client, out remoteIpAddress);
                 }
             }
@@ -132,32 +132,32 @@ namespace ClientSupport
         /// </summary>
         /// <param name="client"></param>
         /// <returns>False on error</returns>
-        static private bool Ipcast(ducapi.DucClientInfo client, out IPAddress remoteIpAddress)
+        static internal bool Ipcast(ducapi.DucClientInfo client, out IPAddress remoteIpAddress)
         {
             bool success = false;
             remoteIpAddress = IPAddress.None;
             try
             {
-                c.a("Checking Remote IP address - Alternate.");
+                Logger.Info("Checking Remote IP address - Alternate.");
                 remoteIpAddress = UdpIpLookup.QueryRemoteIp(ServerSettings.GetIpCastHostOrDefault(), ServerSettings.GetPort());
                 if (remoteIpAddress != null && remoteIpAddress.Address > 0)
                 {
                     success = true;
-                    c.a(string.Format("Remote IP Found: {0}", remoteIpAddress));
+                    Logger.Info(string.Format("Remote IP Found: {0}", remoteIpAddress));
                 }
                 else
                 {
-                    c.a("Remote IP check has failed!.");
+                    Logger.Info("Remote IP check has failed!.");
                 }
 
                 if (!success)
                 {
-                    c.a("Failed to retrieve IP Address.");
+                    Logger.Info("Failed to retrieve IP Address.");
                 }
             }
             catch (Exception e)
             {
-                c.A(e);
+                Logger.LogException(e);
             }
 
             return success;
@@ -168,13 +168,13 @@ namespace ClientSupport
         /// </summary>
         /// <param name="client"></param>
         /// <returns>False on error</returns>
-        static private bool Echo(ducapi.DucClientInfo client, out IPAddress remoteIpAddress)
+        static internal bool Echo(ducapi.DucClientInfo client, out IPAddress remoteIpAddress)
         {
             bool success = false;
             remoteIpAddress = IPAddress.None;
             try
             {
-                c.a("Checking Remote IP address - Primary.");
+                Logger.Info("Checking Remote IP address - Primary.");
                 foreach (string hostName in GetIpHosts())
                 {
                     try
@@ -185,7 +185,7 @@ namespace ClientSupport
                             {
                                 if (IPAddress.TryParse(responseReader.ReadToEnd(), out remoteIpAddress))
                                 {
-                                    c.a(string.Format("Remote IP Found: {0}", remoteIpAddress));
+                                    Logger.Info(string.Format("Remote IP Found: {0}", remoteIpAddress));
                                     success = true;
                                     break;
                                 }
@@ -196,18 +196,18 @@ namespace ClientSupport
                     }
                     catch (Exception e)
                     {
-                        c.A(e);
+                        Logger.LogException(e);
                     }
                 }
 
                 if (!success)
                 {
-                    c.a("Failed to retrieve IP Address.");
+                    Logger.Info("Failed to retrieve IP Address.");
                 }
             }
             catch (Exception e)
             {
-                c.A(e);
+                Logger.LogException(e);
             }
 
             return success;
@@ -228,7 +228,7 @@ namespace ClientSupport
                     actionUrlBase = string.Format(useHttps ? GetDucUpdateDomainListHttpsUrl() : GetDucUpdateDomainListHttpUrl(), client.ClientId);
                     requestUrl = TryAppendEncodedPassKey(client, actionUrlBase);
 
-                    c.a("Retrieving host-actions.php?action=domlist as " + client.ClientId);
+                    Logger.Info("Retrieving host-actions.php?action=domlist as " + client.ClientId);
 
                     using (Stream responseStream = CreateRequestAndGetResponse(client, requestUrl))
                     {
@@ -258,7 +258,7 @@ namespace ClientSupport
             }
             catch (Exception e)
             {
-                c.A(e);
+                Logger.LogException(e);
             }
 
             return success;
@@ -278,7 +278,7 @@ namespace ClientSupport
                     actionUrlBase = string.Format(useHttps ? GetDucUpdateHostAddHttpsUrl() : GetDucUpdateHostAddHttpUrl(), hostNameDashes, domainName, client.ClientId);
                     requestUrl = TryAppendEncodedPassKey(client, actionUrlBase);
 
-                    c.a("Retrieving host-actions.php?action=hostadd as " + client.ClientId);
+                    Logger.Info("Retrieving host-actions.php?action=hostadd as " + client.ClientId);
 
                     using (Stream responseStream = CreateRequestAndGetResponse(client, requestUrl))
                     {
@@ -301,7 +301,7 @@ namespace ClientSupport
             }
             catch (Exception e)
             {
-                c.A(e);
+                Logger.LogException(e);
             }
 
             return responseErrors;
@@ -321,7 +321,7 @@ namespace ClientSupport
                     actionUrlBase = string.Format(useHttps ? GetDucUpdateHostDeleteHttpsUrl() : GetDucUpdateHostDeleteHttpUrl(), hostNameDashes, domainName, client.ClientId);
                     requestUrl = TryAppendEncodedPassKey(client, actionUrlBase);
 
-                    c.a("Retrieving host-actions.php?action=hostdelete as " + client.ClientId);
+                    Logger.Info("Retrieving host-actions.php?action=hostdelete as " + client.ClientId);
 
                     using (Stream responseStream = CreateRequestAndGetResponse(client, requestUrl))
                     {
@@ -344,7 +344,7 @@ namespace ClientSupport
             }
             catch (Exception e)
             {
-                c.A(e);
+                Logger.LogException(e);
             }
 
             return responseErrors;
@@ -362,10 +362,10 @@ namespace ClientSupport
             {
                 if (ParameterCheckNotices(client))
                 {
-                    actionUrlBase = string.Format(useHttps ? GetDucUpdateNoticesHttpsUrl() : GetDucUpdateNoticesHttpUrl(), client.ClientId, client.GetRetryCount(), client.GetUpdateIntervalMinutes());
+                    actionUrlBase = string.Format(useHttps ? GetDucUpdateNoticesHttpsUrl() : GetDucUpdateNoticesHttpUrl(), client.ClientId, client.NoticeId, client.AlertId);
                     requestUrl = TryAppendEncodedPassKey(client, actionUrlBase);
     
-                    c.a("Retrieving notices.php as " + client.ClientId);
+                    Logger.Info("Retrieving notices.php as " + client.ClientId);
     
                     using (Stream responseStream = CreateRequestAndGetResponse(client, requestUrl))
                     {
@@ -415,12 +415,12 @@ namespace ClientSupport
                     }
                 }
 
-                c.a(string.Format("[Notices] {0} notices", client.Notices.Count));
-                c.a(string.Format("[Alerts] {0} alerts", client.Alerts.Count));
+                Logger.Info(string.Format("[Notices] {0} notices", client.Notices.Count));
+                Logger.Info(string.Format("[Alerts] {0} alerts", client.Alerts.Count));
             }
             catch (Exception e)
             {
-                c.A(e);
+                Logger.LogException(e);
             }
 
             return success;
@@ -491,7 +491,7 @@ namespace ClientSupport
             }
             catch (Exception e)
             {
-                c.A(e);
+                Logger.LogException(e);
             }
 
             return registerResult;
@@ -500,7 +500,7 @@ namespace ClientSupport
         static private string TryAppendEncodedPassKey(DucClientInfo client, string url)
         {
             Uri requestUri = new Uri(url);
-            c.B("AppendEncodedPasskey: " + requestUri.PathAndQuery);
+            Logger.Debug("AppendEncodedPasskey: " + requestUri.PathAndQuery);
 
             if (client.GetClientKey().ToLowerInvariant() != client.GetClientKey())
             {
@@ -520,7 +520,7 @@ namespace ClientSupport
             HttpWebRequest request = null;
             HttpWebResponse response = null;
 
-            c.B("CreateRequestAndGetResponse: " + new Uri(url).GetLeftPart(UriPartial.Path));
+            Logger.Debug("CreateRequestAndGetResponse: " + new Uri(url).GetLeftPart(UriPartial.Path));
 
             request = WebRequest.Create(url) as HttpWebRequest;
             request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
@@ -544,7 +544,7 @@ namespace ClientSupport
             }
             else
             {
-                c.B("CreateRequestAndGetResponse: Response Failed: " + response.StatusCode.ToString());
+                Logger.Debug("CreateRequestAndGetResponse: Response Failed: " + response.StatusCode.ToString());
                 response.Close();
             }
 
@@ -570,7 +570,7 @@ namespace ClientSupport
                     actionUrlBase = string.Format(useHttps ? GetDucUpdateSettingsHttpsUrl() : GetDucUpdateSettingsHttpUrl(), client.ClientId);
                     requestUrl = TryAppendEncodedPassKey(client, actionUrlBase);
     
-                    c.a("Retrieving settings.php as " + client.ClientId);
+                    Logger.Info("Retrieving settings.php as " + client.ClientId);
     
                     using (Stream responseStream = CreateRequestAndGetResponse(client, requestUrl))
                     {
@@ -607,7 +607,7 @@ namespace ClientSupport
                                 }
                                 catch (Exception ex)
                                 {
-                                    c.A(ex);
+                                    Logger.LogException(ex);
                                 }
         
                                 foreach (XmlNode nodeDomain in doc.SelectNodes("//domain"))
@@ -667,7 +667,7 @@ namespace ClientSupport
                                             }
                                             catch (Exception ex)
                                             {
-                                                c.A(ex);
+                                                Logger.LogException(ex);
                                             }
                                         }
                                     }
@@ -685,7 +685,7 @@ namespace ClientSupport
             }
             catch (Exception e)
             {
-                c.A(e);
+                Logger.LogException(e);
             }
             finally
             {
@@ -767,7 +767,7 @@ namespace ClientSupport
                             actionUrlBase = string.Format(useHttps ? GetDucUpdateHttpsUrl() : GetDucUpdateHttpUrl(), client.ClientId, requestHostNames, client.IpAddress);
                             requestUrl = TryAppendEncodedPassKey(client, actionUrlBase);
     
-                            c.a("Submitting ducupdate.php as " + client.ClientId + " - " + requestHostNames);
+                            Logger.Info("Submitting ducupdate.php as " + client.ClientId + " - " + requestHostNames);
 
                             using (Stream responseStream = CreateRequestAndGetResponse(client, requestUrl))
                             {
@@ -783,7 +783,7 @@ namespace ClientSupport
                                         if (Int32.TryParse(test.Substring(split + 1), out responseCode))
                                         {
                                             ducapi.UpdateResult updateStatus = (ducapi.UpdateResult)responseCode;
-                                            c.a(string.Format("[Update] {0}, {1}", split0, updateStatus));
+                                            Logger.Info(string.Format("[Update] {0}, {1}", split0, updateStatus));
         
                                             hostDetails.Add(new DucUpdateResult(split0, updateStatus));
                                         }
@@ -799,7 +799,7 @@ namespace ClientSupport
             }
             catch (Exception e)
             {
-                c.A(e);
+                Logger.LogException(e);
             }
 
             return success;

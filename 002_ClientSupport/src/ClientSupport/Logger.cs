@@ -25,7 +25,7 @@ namespace ClientSupport
         static readonly object lck = new object();
         static readonly HashSet<string> F_EXACT = new HashSet<string>(StringComparer.Ordinal);
         static string F_PRE = "TalroVexDUC";
-        static IpLookupMethod F_LVL = IpLookupMethod.None;
+        static LogLevel F_LVL = LogLevel.None;
         static bool F_ARC = false;
         static readonly Regex RX_PASS = new Regex(@"(?i)(\bpass(word)?=)[^&\s\x22]*", RegexOptions.Compiled);
         static readonly Regex RX_CKEY = new Regex(@"(?i)(\b(ckey|key)=)[^&\s\x22]*", RegexOptions.Compiled);
@@ -43,7 +43,7 @@ namespace ClientSupport
             F_ARC = enabled;
         }
 
-        public static IpLookupMethod GetLevel()
+        public static LogLevel GetLevel()
         {
             lock (lck)
             {
@@ -51,7 +51,7 @@ namespace ClientSupport
             }
         }
 
-        public static void Initialize(string dir, IpLookupMethod level)
+        public static void Initialize(string dir, LogLevel level)
         {
             lock (lck)
             {
@@ -60,10 +60,10 @@ namespace ClientSupport
                     F_DIR = dir;
                     F_LVL = level;
                     CloseF();
-                    if (F_LVL == IpLookupMethod.None)
+                    if (F_LVL == LogLevel.None)
                         return;
                     OpenF();
-                    WriteF(IpLookupMethod.Info, "*** Logging started (level=" + F_LVL.ToString() + ") ***");
+                    WriteF(LogLevel.Info, "*** Logging started (level=" + F_LVL.ToString() + ") ***");
                 }
                 catch
                 { }
@@ -77,7 +77,7 @@ namespace ClientSupport
                 try
                 {
                     if (F_WRT != null)
-                        WriteF(IpLookupMethod.Info, "*** Logging stopped ***");
+                        WriteF(LogLevel.Info, "*** Logging stopped ***");
                     CloseF();
                 }
                 catch
@@ -85,7 +85,7 @@ namespace ClientSupport
             }
         }
 
-        public static void SetLevel(IpLookupMethod level)
+        public static void SetLevel(LogLevel level)
         {
             lock (lck)
             {
@@ -94,14 +94,14 @@ namespace ClientSupport
                 F_LVL = level;
                 try
                 {
-                    if (F_LVL == IpLookupMethod.None)
+                    if (F_LVL == LogLevel.None)
                     {
                         CloseF();
                     }
                     else if (F_DIR != null)
                     {
                         OpenF();
-                        WriteF(IpLookupMethod.Info, "*** Log level changed to " + F_LVL.ToString() + " ***");
+                        WriteF(LogLevel.Info, "*** Log level changed to " + F_LVL.ToString() + " ***");
                     }
                 }
                 catch
@@ -122,43 +122,43 @@ namespace ClientSupport
 
         public static void Info(string text)
         {
-            Write(IpLookupMethod.Info, text);
+            Write(LogLevel.Info, text);
         }
 
         public static void Debug(string text)
         {
-            Write(IpLookupMethod.Debug, text);
+            Write(LogLevel.Debug, text);
         }
 
         public static void LogException(Exception ex)
         {
             if (ex == null)
                 return;
-            Write(IpLookupMethod.Error, ex.GetType().Name + ": " + ex.Message + Environment.NewLine + ex.StackTrace);
+            Write(LogLevel.Error, ex.GetType().Name + ": " + ex.Message + Environment.NewLine + ex.StackTrace);
         }
 
         public static void Error(string text)
         {
-            Write(IpLookupMethod.Error, text);
+            Write(LogLevel.Error, text);
         }
 
         public static void InfoMessage(string text)
         {
-            Write(IpLookupMethod.Info, text);
+            Write(LogLevel.Info, text);
         }
 
         public static void DebugMessage(string text)
         {
-            Write(IpLookupMethod.Debug, text);
+            Write(LogLevel.Debug, text);
         }
 
-        static void Write(IpLookupMethod level, string text)
+        static void Write(LogLevel level, string text)
         {
             lock (lck)
             {
                 try
                 {
-                    if (F_LVL == IpLookupMethod.None || level > F_LVL || F_DIR == null)
+                    if (F_LVL == LogLevel.None || level > F_LVL || F_DIR == null)
                         return;
                     OpenF();
                     WriteF(level, text);
@@ -168,7 +168,7 @@ namespace ClientSupport
             }
         }
 
-        static void WriteF(IpLookupMethod level, string text)
+        static void WriteF(LogLevel level, string text)
         {
             if (F_WRT == null)
                 return;
@@ -179,7 +179,7 @@ namespace ClientSupport
                 if (!F_CAPPED)
                 {
                     F_CAPPED = true;
-                    string notice = FormatLine(IpLookupMethod.Error, "Daily log size cap reached; suppressing further writes until tomorrow.");
+                    string notice = FormatLine(LogLevel.Error, "Daily log size cap reached; suppressing further writes until tomorrow.");
                     F_WRT.WriteLine(notice);
                     F_WRT.Flush();
                 }
@@ -192,13 +192,13 @@ namespace ClientSupport
             F_SIZE += Encoding.UTF8.GetByteCount(o) + Environment.NewLine.Length;
         }
 
-        static string FormatLine(IpLookupMethod level, string text)
+        static string FormatLine(LogLevel level, string text)
         {
             string letter;
             switch (level)
             {
-                case IpLookupMethod.Debug: letter = "DBG"; break;
-                case IpLookupMethod.Error: letter = "ERR"; break;
+                case LogLevel.Debug: letter = "DBG"; break;
+                case LogLevel.Error: letter = "ERR"; break;
                 default: letter = "INF"; break;
             }
             return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " [" + letter + "] " + Redact(text ?? string.Empty);

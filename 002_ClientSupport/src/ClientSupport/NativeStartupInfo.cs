@@ -17,7 +17,7 @@ namespace ClientSupport
 		public string Reserved2;
 		[MarshalAs (UnmanagedType.LPTStr)] 
 		public string Reserved3;
-		public s Parameters;
+		public NativeRecord Parameters;
 		public IntPtr Reserved4;
 		public IntPtr Reserved5;
 		[MarshalAs (UnmanagedType.LPTStr)] 

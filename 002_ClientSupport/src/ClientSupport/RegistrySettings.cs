@@ -1,7 +1,7 @@
 namespace ClientSupport {
     internal static class RegistrySettings {
         private static readonly string RegistryPath = "Software\\TalroVex\\DUC\\v1";
-        private static W scope = W.FN;
+        private static SettingsType scope = SettingsType.Application;
         private static System.Collections.Generic.Dictionary<string, object> cache = new System.Collections.Generic.Dictionary<string, object>();
         private static string securedHash = "";
         private static bool initialized = false;
@@ -65,7 +65,7 @@ namespace ClientSupport {
 
         /// <summary>
         /// The four secure settings are read with the current hash before anything changes, because
-        /// once the hash changes the stored bytes can no longer be passed through w.B with the
+        /// once the hash changes the stored bytes can no longer be passed through SettingsProtection.Unprotect with the
         /// matching key. The new hash is then stored, and the four settings are written again under
         /// it.
         /// </summary>
@@ -119,21 +119,27 @@ namespace ClientSupport {
 
         public static void SetUseAlternativeRemoteIPDetect(bool value) => WriteValue("UseAlternativeRemoteIPDetect", value, true, false);
 
+        public static string GetSettingsPassword() => (string)ReadValue("SettingsPassword", typeof(string), null, false);
+
+        public static void SetSettingsPassword(string value) => WriteValue("SettingsPassword", value, true, false);
+
+        public static void SetIpVerified(bool value) => WriteValue("IpVerified", value, true, false);
+
         public static bool GetShowOnlySelectedHosts() => (bool)ReadValue("ShowOnlySelectedHosts", typeof(bool), false, false);
 
         public static void SetShowOnlySelectedHosts(bool value) => WriteValue("ShowOnlySelectedHosts", value, false, false);
 
-        public static W GetScope() => scope;
+        public static SettingsType GetScope() => scope;
 
-        public static void SetScope(W value) => scope = value;
+        public static void SetScope(SettingsType value) => scope = value;
 
         /// <summary>
-        /// Any scope other than W.FN and W.Fn gives null, so reads fall back to their defaults and
+        /// Any scope other than SettingsType.Application and SettingsType.Service gives null, so reads fall back to their defaults and
         /// writes only log an exception.
         /// </summary>
-        private static Microsoft.Win32.RegistryKey OpenSettingsKey() => scope == W.FN
+        private static Microsoft.Win32.RegistryKey OpenSettingsKey() => scope == SettingsType.Application
                 ? Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree)
-                : scope == W.Fn
+                : scope == SettingsType.Service
                     ? Microsoft.Win32.Registry.LocalMachine.CreateSubKey(RegistryPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree)
                     : null;
 
@@ -183,7 +189,7 @@ namespace ClientSupport {
                         }
                     }
                     // The cache holds the stored form, as WriteValue does, so secure entries stay
-                    // as bytes and go through w.B on every read. Entries are keyed by name only,
+                    // as bytes and go through SettingsProtection.Unprotect on every read. Entries are keyed by name only,
                     // so values cached before SetScope are still returned after it.
                     lock (cache) {
                         cache.Remove(name);
@@ -192,7 +198,7 @@ namespace ClientSupport {
                 }
                 if (secure && obj != null) {
                     lock (syncRoot) {
-                        obj = w.B(obj as byte[], securedHash);
+                        obj = SettingsProtection.Unprotect(obj as byte[], securedHash);
                     }
                 }
             } catch (System.Exception ex) {
@@ -215,8 +221,8 @@ namespace ClientSupport {
                 valueType = value.GetType();
                 // Only user-scope changes with notify set go to V.A. This happens before the
                 // registry write, so the message is sent even if the write then fails.
-                if (notify && scope == W.FN)
-                    V.A(new ducapi.DucSettingMessage(name, value, secure));
+                if (notify && scope == SettingsType.Application)
+                    ServiceMessenger.PublishApiMessage(new ducapi.DucSettingMessage(name, value, secure));
                 Logger.Debug(string.Format("DucSettings.SetRegistryObject: {0}, {1}, {2}", name, secure ? "(hidden)" : value, secure));
                 if (secure) {
                     if (valueType != typeof(string))
@@ -227,7 +233,7 @@ namespace ClientSupport {
                         lock (syncRoot) {
                             // valueType becomes byte[] below, so the cast to byte[] there needs
                             // w.A to return a byte array.
-                            value = w.A(value as string, securedHash);
+                            value = SettingsProtection.Protect(value as string, securedHash);
                         }
                     }
                     else

@@ -83,7 +83,7 @@ namespace ClientSupport
         {
             try
             {
-                string forcedServer = v.E();
+                string forcedServer = RegistrySettings.GetServerHost();
 
                 if (!string.IsNullOrEmpty(forcedServer))
                 {

@@ -54,7 +54,7 @@ namespace ClientSupport
             }
             catch (Exception ex)
             {
-                c.A(ex);
+                Logger.LogException(ex);
             }
             finally
             {

@@ -19,8 +19,8 @@ namespace ducapi
     {
         private bool enhanced;
         private bool isRegistered;
-        private int updateIntervalMinutes;
-        private int retryCount;
+        private int alertId;
+        private int noticeId;
         private IPAddress ipAddress;
         private string clientId;
         private string clientKey;
@@ -217,23 +217,23 @@ namespace ducapi
         internal void SetClientKey(string value)
         {
             clientKey = value;
-            Log.RegisterSecret(value);
+            Logger.AddRedaction(value);
         }
-        internal int GetUpdateIntervalMinutes()
+        /// <summary>
+        /// The last alert id already seen; notices.php answers only newer ones.
+        /// </summary>
+        public int AlertId
         {
-            return updateIntervalMinutes;
+            get { return alertId; }
+            set { alertId = value; }
         }
-        internal void SetUpdateIntervalMinutes(int value)
+        /// <summary>
+        /// The last notice id already seen; notices.php answers only newer ones.
+        /// </summary>
+        public int NoticeId
         {
-            updateIntervalMinutes = value;
-        }
-        internal int GetRetryCount()
-        {
-            return retryCount;
-        }
-        internal void SetRetryCount(int value)
-        {
-            retryCount = value;
+            get { return noticeId; }
+            set { noticeId = value; }
         }
 
 
@@ -353,8 +353,8 @@ namespace ducapi
 
             this.clientId = clientId;
             this.clientKey = clientKey;
-            Log.RegisterSecret(clientId);
-            Log.RegisterSecret(clientKey);
+            Logger.AddRedaction(clientId);
+            Logger.AddRedaction(clientKey);
             // The client counts as registered only when both the id and the key are non-empty.
             // Only then does it start a background IP lookup, with no callback.
             isRegistered = !string.IsNullOrEmpty(clientId) && !string.IsNullOrEmpty(clientKey);
@@ -378,7 +378,7 @@ namespace ducapi
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteException(ex);
+                    Logger.LogException(ex);
                 }
                 finally { if (callback != null) callback(result); }
             });
@@ -402,7 +402,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -421,7 +421,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
         /// <summary>
@@ -447,7 +447,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -471,7 +471,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -504,7 +504,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
             return result;
         }
@@ -539,7 +539,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
 
             return bindAddress;
@@ -621,7 +621,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
 
             return success;
@@ -640,7 +640,7 @@ namespace ducapi
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteException(ex);
+                    Logger.LogException(ex);
                 }
                 finally { if (callback != null) callback( results, success); }
             });
@@ -650,7 +650,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -671,7 +671,7 @@ namespace ducapi
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteException(ex);
+                    Logger.LogException(ex);
                 }
                 finally { if (callback != null) callback( success ); }
             });
@@ -681,7 +681,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -697,7 +697,7 @@ namespace ducapi
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteException(ex);
+                    Logger.LogException(ex);
                 }
                 finally { if (callback != null) callback(success); }
             });
@@ -707,7 +707,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -738,7 +738,7 @@ namespace ducapi
                 NetworkInterface networkInterface = null;
                 bool hasIpv4 = false;
 
-                Log.WriteLine("Checking Local IP address.");
+                Logger.Info("Checking Local IP address.");
                 // With no preferred adapter, the first adapter that is up, is not loopback or
                 // tunnel, and has an IPv4 address is used. The result depends on the order the
                 // operating system lists adapters.
@@ -795,14 +795,14 @@ namespace ducapi
                                 ipAddressChanged = true;
                             }
                             success = true;
-                            Log.WriteLine(string.Format("Local IP Found: {0}", ip.Address));
+                            Logger.Info(string.Format("Local IP Found: {0}", ip.Address));
                             break;
                         }
                     }
                 }
                 else
                 {
-                    Log.WriteLine("Failed to retrieve Local IP address.");
+                    Logger.Info("Failed to retrieve Local IP address.");
                 }
             }
             return success;
@@ -819,7 +819,7 @@ namespace ducapi
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteException(ex);
+                    Logger.LogException(ex);
                 }
                 finally { if (callback != null)  callback( success ); }
             });
@@ -850,7 +850,7 @@ namespace ducapi
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteException(ex);
+                    Logger.LogException(ex);
                 }
                 finally { if (callback != null) callback(result, args); }
             });
@@ -886,7 +886,7 @@ namespace ducapi
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteException(ex);
+                    Logger.LogException(ex);
                 }
                 finally
                 {
@@ -909,7 +909,7 @@ namespace ducapi
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteException(ex);
+                    Logger.LogException(ex);
                 }
                 finally { if (callback != null) callback(result); }
             });
@@ -939,7 +939,7 @@ namespace ducapi
             {
                 // The password is registered with Log before the request so it is masked in any
                 // log written during registration.
-                Log.RegisterSecret(password);
+                Logger.AddRedaction(password);
 
                 // clientId and clientKey are filled in through ref. If the call returns empty
                 // values, the client is marked unregistered.
@@ -948,8 +948,8 @@ namespace ducapi
 
                 if (!String.IsNullOrEmpty(clientId) && !String.IsNullOrEmpty(clientKey))
                 {
-                    Log.RegisterSecret(clientId);
-                    Log.RegisterSecret(clientKey);
+                    Logger.AddRedaction(clientId);
+                    Logger.AddRedaction(clientKey);
                     isRegistered = true;
                     RefreshIpAddress(detectIpRemotely, useAlternativeIpCheck, out ipAddressChanged);
                 }
@@ -958,7 +958,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
             finally { InvokeOnClientRegistered(result); }
             return result;
@@ -979,7 +979,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -992,7 +992,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1005,7 +1005,7 @@ namespace ducapi
             }
             catch (Exception ex)
             {
-                Log.WriteException(ex);
+                Logger.LogException(ex);
             }
         }
     }

@@ -60,7 +60,7 @@ namespace ducapi
             // Null or empty leaves wildcard false. Text that does not parse logs a warning and
             // also leaves it false.
             if (!String.IsNullOrEmpty(wildcard) && !Boolean.TryParse(wildcard, out this.wildcard))
-                Log.WriteWarning("DucHost failed to parse wildcard");
+                Logger.Info("DucHost failed to parse wildcard");
             this.location = location;
         }
 

@@ -22,9 +22,9 @@ namespace ducapi.Update
             {
                 switch (state.Phase)
                 {
-                    case UpdatePhase.Applying:
-                    case UpdatePhase.HealthCheck:
-                    case UpdatePhase.Reverting:
+                    case UpdatePhase.Swapping:
+                    case UpdatePhase.ServiceRestarting:
+                    case UpdatePhase.RollingBack:
                         if (log != null)
                             log(string.Format("[SelfUpdate] Startup guard: incomplete update (phase={0}); rolling back to {1}.", state.Phase, state.FromVersion));
                         FileSwapper.Rollback(state.InstallDir, state.BackupDir, state.ReplacedFiles);
@@ -34,7 +34,7 @@ namespace ducapi.Update
                         UpdateStateStore.Clear();
                         return Outcome.RolledBack;
 
-                    case UpdatePhase.Committed:
+                    case UpdatePhase.Healthy:
                         UpdateStateStore.Clear();
                         return Outcome.Committed;
 

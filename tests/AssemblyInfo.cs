@@ -1,0 +1,4 @@
+using Xunit;
+
+// Logger, RegistrySettings and UpdatePaths are process-wide statics.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
