@@ -48,7 +48,7 @@ namespace UpdateApplier
         /// otherwise "true". So "--apply --install x" gives apply=true, install=x. A repeated key
         /// keeps its last value, and stray tokens without "--" are ignored.
         /// </summary>
-        private static Dictionary<string, string> ParseArgs(string[] args)
+        internal static Dictionary<string, string> ParseArgs(string[] args)
         {
             var opts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < args.Length; i++)

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using System.Threading;
+using ClientSupport;
 using ducapi;
 using ducapi.Update;
 
@@ -137,18 +138,18 @@ namespace UpdateApplier
 
         private void StopService()
         {
-            if (ServiceManager.a(ServiceNames.E))
+            if (ServiceUtility.IsInstalled(ServiceConstants.ServiceName))
             {
-                ServiceManager.b(ServiceNames.E);
-                Log("[Applier] Service " + ServiceNames.E + " stopped.");
+                ServiceUtility.StopService(ServiceConstants.ServiceName);
+                Log("[Applier] Service " + ServiceConstants.ServiceName + " stopped.");
             }
         }
 
         private void StartService()
         {
-            if (ServiceManager.a(ServiceNames.E))
+            if (ServiceUtility.IsInstalled(ServiceConstants.ServiceName))
             {
-                ServiceManager.B(ServiceNames.E);
+                ServiceUtility.StartService(ServiceConstants.ServiceName);
                 Log("[Applier] Service start requested.");
             }
         }
@@ -165,7 +166,7 @@ namespace UpdateApplier
             {
                 try
                 {
-                    using (var sc = new ServiceController(ServiceNames.E))
+                    using (var sc = new ServiceController(ServiceConstants.ServiceName))
                     {
                         sc.Refresh();
                         if (sc.Status == ServiceControllerStatus.Running) { running = true; break; }

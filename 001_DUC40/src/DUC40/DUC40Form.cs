@@ -1232,7 +1232,7 @@ namespace DUC40
                 {
                     // initiallyOwned is true. Failure to create the mutex is logged and startup
                     // continues.
-                    _mutex = new Mutex(true, @"Global\" + "talrovexducmutex");
+                    _mutex = new Mutex(true, @"Global\" + "dnstomeducmutex");
                 }
                 catch (Exception ex)
                 {
