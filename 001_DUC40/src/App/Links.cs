@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading;
 using Annotations;
 using DUC40;
+using ClientSupport;
 
 namespace App
 {
@@ -61,7 +62,7 @@ namespace App
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
     }
@@ -125,7 +126,7 @@ namespace App
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
 
@@ -153,7 +154,7 @@ namespace App
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
 
             return linkReturn;
@@ -171,7 +172,7 @@ namespace App
                 bool anyApplied = false;
                 try
                 {
-                    if ((menuItems = CreateRequestAndGetResponse(String.Format("https://{0}/ext/menu-items-json.php", ServerHWNDManager.GetServerHost()))) == null)
+                    if ((menuItems = CreateRequestAndGetResponse(String.Format("https://{0}/ext/menu-items-json.php", ServerSettings.GetServerHost()))) == null)
                     {
                         return; // request failed → keep the built-in list
                     }
@@ -227,7 +228,7 @@ namespace App
                 }
                 catch (Exception e)
                 {
-                    ErrorLog.Exception(e);
+                    Logger.LogException(e);
                 }
                 finally
                 {
@@ -263,7 +264,7 @@ namespace App
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
 
             return value;
@@ -274,9 +275,9 @@ namespace App
             HttpWebRequest request = null;
             HttpWebResponse response = null;
 
-            ErrorLog.Log("CreateRequestAndGetResponse: " + url_);
+            Logger.Info("CreateRequestAndGetResponse: " + url_);
             request = WebRequest.Create(url_) as HttpWebRequest;
-            request.UserAgent = AppInfo.USER_AGENT;
+            request.UserAgent = ServiceConstants.FullProductName;
             try
             {
                 // TLS 1.2 is added to the enabled protocols process-wide; this fails on systems
@@ -302,7 +303,7 @@ namespace App
                 return response.GetResponseStream();
             }
 
-            ErrorLog.Log("GetJsonStream: Response Failed: " + response.StatusCode.ToString());
+            Logger.Info("GetJsonStream: Response Failed: " + response.StatusCode.ToString());
             response.Close();
             return null;
         }

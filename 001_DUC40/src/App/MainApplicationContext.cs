@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using Annotations;
 using DUC40;
+using ClientSupport;
 
 namespace App
 {
@@ -48,7 +49,7 @@ namespace App
             {
                 if (m.Msg == Program.ShowMessageId)
                 {
-                    ErrorLog.Log(String.Format("DUC40 has recieved the message {0} - Maximizing.", m.Msg));
+                    Logger.Info(String.Format("DUC40 has recieved the message {0} - Maximizing.", m.Msg));
                     MainWindow.ShowAndRemoveFromSystemTray();
                     // Returning true consumes the message so it goes to no further filter or
                     // control.
@@ -56,14 +57,14 @@ namespace App
                 }
                 else if (m.Msg == WM_QUERYENDSESSION || m.Msg == Program.CloseMessageId)
                 {
-                    ErrorLog.Log(String.Format("DUC40 has recieved the message {0} - Shutting down.", m.Msg));
+                    Logger.Info(String.Format("DUC40 has recieved the message {0} - Shutting down.", m.Msg));
                     MainWindow.ShutdownApplication();
                     return true;
                 }
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
 
             return false; //allow message to continue to next filter or control

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Diagnostics;
 using System.Linq;
 using Annotations;
+using ClientSupport;
 
 namespace App
 {
@@ -92,9 +93,9 @@ namespace App
             {
                 // Exit code 10 tells the caller that the service existed and its tasks were ended;
                 // when no service is found the exit code is left unchanged.
-                if (ServiceUtility.IsRunning(AppInfo.SERVICE_NAME) != ServiceStatus.StatusNotFound)
+                if (ServiceUtility.IsRunning(ServiceConstants.ServiceName) != ServiceStatus.StatusNotFound)
                 {
-                    ServiceUtility.EndServiceTasks(AppInfo.SERVICE_NAME);
+                    ServiceUtility.EndServiceTasks(ServiceConstants.ServiceName);
                     Environment.ExitCode = 10;
                 }
 
@@ -146,9 +147,9 @@ namespace App
                 try
                 {
                     // The service binary is expected in the same folder as this executable.
-                    ServiceUtility.InstallDUCService(AppInfo.SERVICE_NAME, AppInfo.SERVICE_DISPLAYNAME,
-                        Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + AppInfo.SERVICE_BINARYNAME,
-                        AppInfo.SERVICE_DESCRIPTION);
+                    ServiceUtility.InstallDUCService(ServiceConstants.ServiceName, ServiceConstants.DisplayName,
+                        Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + ServiceConstants.ExecutableFileName,
+                        ServiceConstants.ServiceDescription);
                 }
                 catch (Exception e)
                 {
@@ -159,7 +160,7 @@ namespace App
             {
                 try
                 {
-                    ServiceUtility.UninstallDUCService(AppInfo.SERVICE_NAME);
+                    ServiceUtility.UninstallDUCService(ServiceConstants.ServiceName);
                 }
                 catch (Exception e)
                 {
@@ -178,15 +179,15 @@ namespace App
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 
-                AppSettings.Load(SettingsType.Application);
+                RegistrySettings.SetScope(SettingsType.Application);
                 // The log level saved in settings is applied as the log opens, so settings must be
                 // loaded first.
-                ErrorLog.Open(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\DNSto.me\\DUC\\logs", (LogLevel)AppSettings.GetLastLogLevel());
-                ServerHWNDManager.LoadServerSettings();
+                Logger.Initialize(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\DNSto.me\\DUC\\logs", (LogLevel)RegistrySettings.GetLoggingLevel());
+                ServerSettings.LoadHostFromSettings();
 
                 Application.Run(new MainApplicationContext(startMaximized));
 
-                ErrorLog.Close();
+                Logger.Stop();
             }
 
             #endregion

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Annotations;
+using ClientSupport;
 
 namespace DUC40
 {
@@ -73,7 +74,7 @@ namespace DUC40
 			}
 			catch (Exception e)
 			{
-				ErrorLog.A(e);
+				Logger.LogException(e);
 			}
 			base.Dispose(disposing);
 		}
@@ -95,7 +96,7 @@ namespace DUC40
 			}
 			catch (Exception e2)
 			{
-				ErrorLog.A(e2);
+				Logger.LogException(e2);
 			}
 			base.OnPaint(e);
 		}
@@ -114,7 +115,7 @@ namespace DUC40
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.A(ex);
+				Logger.LogException(ex);
 			}
 		}
 	}

@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Annotations;
 using App;
+using ClientSupport;
 
 namespace DUC40
 {
@@ -242,7 +243,7 @@ namespace DUC40
 			}
 			catch (Exception e)
 			{
-				ErrorLog.A(e);
+				Logger.LogException(e);
 			}
 		}
 

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Annotations;
+using ClientSupport;
 
 namespace DUC40
 {
@@ -38,7 +39,7 @@ namespace DUC40
 			}
 			catch (Exception e)
 			{
-				ErrorLog.A(e);
+				Logger.LogException(e);
 			}
 		}
 
@@ -66,7 +67,7 @@ namespace DUC40
 			}
 			catch (Exception e)
 			{
-				ErrorLog.A(e);
+				Logger.LogException(e);
 			}
 		}
 	}

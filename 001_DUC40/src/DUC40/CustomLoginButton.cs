@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using App;
 using Annotations;
+using ClientSupport;
 
 namespace DUC40
 {
@@ -83,7 +84,7 @@ namespace DUC40
 			}
 			catch (Exception e2)
 			{
-				ErrorLog.A(e2);
+				Logger.LogException(e2);
 			}
 			base.OnKeyDown(e);
 		}
@@ -166,7 +167,7 @@ namespace DUC40
 			}
 			catch (Exception e2)
 			{
-				ErrorLog.A(e2);
+				Logger.LogException(e2);
 			}
 			base.OnPaint(e);
 		}

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Annotations;
+using ClientSupport;
 
 namespace DUC40
 {
@@ -161,7 +162,7 @@ namespace DUC40
 			}
 			catch (Exception e2)
 			{
-				ErrorLog.A(e2);
+				Logger.LogException(e2);
 			}
 			base.OnEnter(e);
 		}
@@ -179,7 +180,7 @@ namespace DUC40
 			}
 			catch (Exception e)
 			{
-				ErrorLog.A(e);
+				Logger.LogException(e);
 			}
 			base.OnLayout(levent);
 		}
@@ -199,7 +200,7 @@ namespace DUC40
 			}
 			catch (Exception e2)
 			{
-				ErrorLog.A(e2);
+				Logger.LogException(e2);
 			}
 			base.OnPaint(e);
 		}
@@ -218,7 +219,7 @@ namespace DUC40
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.A(ex);
+				Logger.LogException(ex);
 			}
 		}
 
@@ -233,7 +234,7 @@ namespace DUC40
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.A(ex);
+				Logger.LogException(ex);
 			}
 		}
 
@@ -257,7 +258,7 @@ namespace DUC40
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.A(ex);
+				Logger.LogException(ex);
 			}
 		}
 
@@ -279,7 +280,7 @@ namespace DUC40
 			}
 			catch (Exception ex)
 			{
-				ErrorLog.A(ex);
+				Logger.LogException(ex);
 			}
 		}
 	}

@@ -18,6 +18,7 @@ using System.Threading;
 using System.Windows.Forms;
 using ducapi;
 using ducapi.Update;
+using ClientSupport;
 
 namespace DUC40
 {
@@ -618,18 +619,18 @@ namespace DUC40
             _pbRefreshStatus.Visible = false;
             try
             {
-                this.Text = AppInfo.ProductName;
+                this.Text = ServiceConstants.FullProductName;
                 notifyIcon1.Icon = Resources.AppIcon();
                 InitializeTools(this, EventArgs.Empty);
                 // Client construction is inside the try, so a settings failure is only logged.
                 // _client can then stay null, and later handlers rely on their own try blocks.
-                _client = new DucClientInfo(AppSettings.GetAccountName(), AppSettings.GetAccountKey(), AppInfo.ProductName, "UI",
-                    AppSettings.GetIpDetectionMode(), AppSettings.GetIpDetectionTarget());
-                _client.PreferredAdapterId = AppSettings.GetPreferredAdapterId();
+                _client = new DucClientInfo(RegistrySettings.GetClientId(), RegistrySettings.GetClientKey(), ServiceConstants.FullProductName, "UI",
+                    RegistrySettings.GetDetectIpRemotely(), RegistrySettings.GetUseAlternativeRemoteIPDetect());
+                _client.PreferredAdapterId = RegistrySettings.GetAdapter();
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -644,13 +645,13 @@ namespace DUC40
             }
             try
             {
-                foreach (App.MenuItem action in MenuCatalog.GetItems())
+                foreach (App.MenuItem action in MenuCatalog.GetItems)
                 {
-                    if (action.Category() == "tool")
+                    if (action.Category == "tool")
                     {
                         ConfigureToolStripMenu(action, toolsToolStripMenuItem);
                     }
-                    else if (action.Category() == "help")
+                    else if (action.Category == "help")
                     {
                         ConfigureToolStripMenu(action, helpToolStripMenuItem);
                     }
@@ -664,7 +665,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -679,8 +680,8 @@ namespace DUC40
                 {
                     if (item is ToolStripMenuItem
                         && item.Tag is App.MenuItem
-                        && (item.Tag as App.MenuItem).Key()
-                        == action.Key())
+                        && (item.Tag as App.MenuItem).Key
+                        == action.Key)
                     {
                         mi = item as ToolStripMenuItem;
                         break;
@@ -689,12 +690,12 @@ namespace DUC40
 
                 if (mi == null)
                 {
-                    mi = new ToolStripMenuItem(action.Title());
+                    mi = new ToolStripMenuItem(action.Title);
                     mi.Click +=
                         new EventHandler(aBAction_Clicked);
                     // Visible catalog items go to the top of the menu. Others are appended below
                     // the built-in entries.
-                    if (action.IsVisible())
+                    if (action.IsVisible)
                     {
                         parent.DropDownItems.Insert(0, mi);
                     }
@@ -705,11 +706,11 @@ namespace DUC40
                 }
 
                 mi.Tag = action;
-                mi.Text = action.Title();
+                mi.Text = action.Title;
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -730,7 +731,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -752,7 +753,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -771,7 +772,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -792,7 +793,7 @@ namespace DUC40
 
             try
             {
-                lbEditStatus.Text = string.Format("Client ID: {0}{1}Registered as: {2}", _client.ClientId, Environment.NewLine, AppSettings.GetRegisteredAs());
+                lbEditStatus.Text = string.Format("Client ID: {0}{1}Registered as: {2}", _client.ClientId, Environment.NewLine, RegistrySettings.GetUserName());
                 visualStateControl1.State = _client.IsRegistered ? VisualStateEnum.Good : VisualStateEnum.Error;
 
                 hosts = _client.UpdatingHostsCount;
@@ -833,7 +834,7 @@ namespace DUC40
                     // Time left until the next scheduled check: last check plus the configured
                     // interval, minus now. For example, a 10-minute interval with the last check 7
                     // min 30 s ago gives 2 min 30 s.
-                    TimeSpan ts = _lastChecked.AddMinutes(AppSettings.GetCheckIntervalMinutes()).Subtract(dtnow);
+                    TimeSpan ts = _lastChecked.AddMinutes(RegistrySettings.GetRemoteInterval()).Subtract(dtnow);
                     // These are the Minutes and Seconds components of the span, not its totals.
                     // Negative values (check overdue) are clamped to zero below for display and
                     // for the trigger test.
@@ -874,7 +875,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -885,7 +886,7 @@ namespace DUC40
             {
                 if (_client.IsRegistered)
                 {
-                    string regkey = AppSettings.GetRegisteredAs();
+                    string regkey = RegistrySettings.GetUserName();
                     if (!string.IsNullOrEmpty(regkey))
                     {
                         // A registration key counts only if it contains ':' or '#' after its first
@@ -934,7 +935,7 @@ namespace DUC40
                         {
                             if (!alert.Ignore)
                             {
-                                AppSettings.SetLastAlertId(alert.Id);
+                                RegistrySettings.SetLastAlert(alert.Id);
                             }
                             NotificationHandler.AddNotification(alert.Title, alert.Text, ToolTipIcon.Info, 20000, alert, new EventHandler(notification_Click));
                         }
@@ -949,7 +950,7 @@ namespace DUC40
                         {
                             if (!notice.Ignore)
                             {
-                                AppSettings.SetLastNoticeId(notice.Id);
+                                RegistrySettings.SetLastNotice(notice.Id);
                             }
                             NotificationHandler.AddNotification(notice.Title, notice.Text, ToolTipIcon.Info, 20000, notice, new EventHandler(notification_Click));
                         }
@@ -963,7 +964,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -996,7 +997,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1017,7 +1018,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1031,7 +1032,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1053,7 +1054,7 @@ namespace DUC40
                 {
                     case SettingsResult.Success:
                         this._webui = true;
-                        string localip = AppSettings.GetHostsUpdateString();
+                        string localip = RegistrySettings.GetUpdateList();
                         if (localip != null)
                         {
                             _client.UpdateHostAndGroupUpdateStatus(localip);
@@ -1083,7 +1084,7 @@ namespace DUC40
                             }
                         }
                         break;
-                    case SettingsResult.AccountDisabled:
+                    case SettingsResult.BadPassword:
                         this.HandleUpdateFailure(DateTime.Now.ToShortTimeString() + ": Account has been disabled.");
                         break;
                     default:
@@ -1094,14 +1095,14 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
             finally
             {
                 // After AccountDisabled, HandleUpdateFailure has disabled the host button, and it
                 // must stay disabled. For every other result, the button disabled in
                 // RefreshSettings is re-enabled here.
-                if (result != SettingsResult.AccountDisabled)
+                if (result != SettingsResult.BadPassword)
                 {
                     btSelectHosts.Enabled = true;
                 }
@@ -1128,7 +1129,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1154,7 +1155,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
             base.OnClosed(e);
         }
@@ -1180,7 +1181,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
             base.OnClosing(e);
         }
@@ -1201,7 +1202,7 @@ namespace DUC40
 
                 _client.OnClientRegistered += _client_OnClientRegistered;
                 _client.OnIPAddressUpdated += _client_OnIPAddressUpdated;
-                _client.PreferredAdapterId = AppSettings.GetPreferredAdapterId();
+                _client.PreferredAdapterId = RegistrySettings.GetAdapter();
 
                 if (!_client.IsRegistered)
                 {
@@ -1223,7 +1224,7 @@ namespace DUC40
                     {
                         if (object.Equals(newip, currentIp))
                         {
-                            AppSettings.SetIpVerified(true);
+                            RegistrySettings.SetIpVerified(true);
                         }
                     }
                 }
@@ -1236,7 +1237,7 @@ namespace DUC40
                 }
                 catch (Exception ex)
                 {
-                    ErrorLog.Write(ex);
+                    Logger.LogException(ex);
                 }
 
                 // Starting the countdown now means the first timed check runs one interval after
@@ -1257,7 +1258,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
             base.OnLoad(e);
         }
@@ -1276,7 +1277,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1294,7 +1295,7 @@ namespace DUC40
                     // Same backdating as in OnLoad, so a new registration fetches notices on the
                     // next completed update rather than a day later.
                     _lastNoticeCheck = DateTime.Now.Subtract(new TimeSpan(25, 59, 30));
-                    if (result == RegisterResult.RegistrationComplete)
+                    if (result == RegisterResult.Success)
                     {
                         if (_stopped)
                         {
@@ -1319,7 +1320,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1339,7 +1340,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1369,7 +1370,7 @@ namespace DUC40
         private void graphicalClientLogToolStripMenuItem_Click(object sender, EventArgs e)
         {
             // Falls back to the per-user application data folder when the log path is unknown.
-            string path = ErrorLog.GetLogPath() ??
+            string path = Logger.CurrentLogFilePath() ??
                           Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) +
                           @"\DNSto.me\DUC\logs";
             ProcessStart.RunMe("notepad.exe", path);
@@ -1396,7 +1397,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1411,7 +1412,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1424,7 +1425,7 @@ namespace DUC40
                 {
                     // Any single domain above Standard makes the user premium. An enhanced client
                     // also counts, per the line below.
-                    premium = domain.DomainType > DucDomain.DucDomainType.Standard;
+                    premium = domain.DomainType > DucDomainType.Free;
                     if (premium)
                     {
                         break;
@@ -1439,7 +1440,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1569,7 +1570,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1674,7 +1675,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1696,7 +1697,7 @@ namespace DUC40
             {
                 // When a settings password is set, host editing requires it. Any result other than
                 // OK aborts.
-                if (!string.IsNullOrEmpty(AppSettings.GetSettingsPassword()))
+                if (!string.IsNullOrEmpty(RegistrySettings.GetSettingsPassword()))
                 {
                     using (PasswordVerifyForm password = new PasswordVerifyForm())
                     {
@@ -1710,7 +1711,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1733,7 +1734,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1751,11 +1752,11 @@ namespace DUC40
                         break;
                     }
                 }
-                AppSettings.SetHostsUpdateString(_client.HostsUpdateString);
+                RegistrySettings.SetUpdateList(_client.HostsUpdateString);
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1767,14 +1768,14 @@ namespace DUC40
                 {
                     // Stored ids are loaded before the fetch, so VerifyAlerts compares incoming
                     // items against what was last shown, even across restarts.
-                    _client.AlertId = AppSettings.GetLastAlertId();
-                    _client.NoticeId = AppSettings.GetLastNoticeId();
+                    _client.AlertId = RegistrySettings.GetLastAlert();
+                    _client.NoticeId = RegistrySettings.GetLastNotice();
                     _client.RefreshNoticesAsync(new WaitCallback(VerifyAlerts));
                 }
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1843,7 +1844,7 @@ namespace DUC40
                         case UpdateResult.TooManyUpdates:
                             tooManyUpdates = true;
                             break;
-                        case UpdateResult.SystemError:
+                        case UpdateResult.UnableToReadIPAddress:
                             ipSuccess = false;
                             break;
                     }
@@ -1905,7 +1906,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1918,7 +1919,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1970,7 +1971,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -1993,7 +1994,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -2006,7 +2007,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -2018,7 +2019,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -2031,7 +2032,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -2043,7 +2044,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -2056,7 +2057,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -2068,7 +2069,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -2097,7 +2098,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
             // The update check runs off the UI thread so the window stays responsive during the
             // downloads of up to 15 s each.
@@ -2117,7 +2118,7 @@ namespace DUC40
                 req.Method = "GET";
                 req.Timeout = 15000;
                 req.KeepAlive = false;
-                req.UserAgent = AppInfo.ProductName;
+                req.UserAgent = ServiceConstants.FullProductName;
                 // Bypasses the cache, so a stale manifest or signature is never reused.
                 req.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
@@ -2130,7 +2131,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
                 // Returns null on any failure. The caller treats a null from either download as
                 // unreachable.
                 return null;
@@ -2145,7 +2146,7 @@ namespace DUC40
             try
             {
                 // Without a configured channel, the "alpha" channel is checked.
-                string channel = AppSettings.GetUpdateChannel() ?? "alpha";
+                string channel = RegistrySettings.GetUpdateChannel() ?? "alpha";
                 string baseUrl = string.Format("https://dnsto.me/duc/{0}", channel);
                 byte[] manifestBytes = DownloadBytes(baseUrl + "/manifest.json");
                 byte[] sigBytes = DownloadBytes(baseUrl + "/manifest.json.sig");
@@ -2169,7 +2170,7 @@ namespace DUC40
                     }
                     else
                     {
-                        string current = AppInfo.ProductVersion;
+                        string current = ServiceConstants.Version;
                         // A newer version is reported only when the comparison returns a positive
                         // value. Equal or older versions read as up to date.
                         if (ManifestVerifier.CompareVersions(manifest.Version, current) > 0)
@@ -2187,7 +2188,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
             // All UI changes run back on the UI thread. The menu item is re-enabled on every
             // outcome, including exceptions caught above.
@@ -2205,7 +2206,7 @@ namespace DUC40
                 }
                 catch (Exception ex)
                 {
-                    ErrorLog.Write(ex);
+                    Logger.LogException(ex);
                 }
             }));
         }
@@ -2225,7 +2226,7 @@ namespace DUC40
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -2247,11 +2248,11 @@ namespace DUC40
                 _updateIP = true;
                 btRefreshNow.Enabled = false;
                 visualStateControl3.State = VisualStateEnum.Progress;
-                _client.UpdateAsync(AppSettings.GetIpDetectionMode(), AppSettings.GetIpDetectionTarget(), new UpdateCallbackDelegate(RefreshNowCallback));
+                _client.UpdateAsync(RegistrySettings.GetDetectIpRemotely(), RegistrySettings.GetUseAlternativeRemoteIPDetect(), new UpdateCallbackDelegate(RefreshNowCallback));
             }
             catch (Exception ex)
             {
-                ErrorLog.Write(ex);
+                Logger.LogException(ex);
             }
         }
     }

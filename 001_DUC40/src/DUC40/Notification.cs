@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using Annotations;
+using ClientSupport;
 
 namespace DUC40
 {
@@ -75,7 +76,7 @@ namespace DUC40
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
     }

@@ -3,6 +3,8 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using Annotations;
+using App;
+using ClientSupport;
 
 namespace DUC40
 {
@@ -61,7 +63,7 @@ namespace DUC40
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
 
@@ -120,7 +122,7 @@ namespace DUC40
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
 
@@ -134,7 +136,7 @@ namespace DUC40
             Notification currentNotification = null;
             try
             {
-                ErrorLog.Log("NotificationHandler.AddNotification: " + tipText);
+                Logger.Info("NotificationHandler.AddNotification: " + tipText);
                 currentNotification = m_currentNotification;
 
                 lock (m_notificationList)
@@ -148,7 +150,7 @@ namespace DUC40
                         {
                             if (tag.Equals(n.Tag))
                             {
-                                ErrorLog.Log("NotificationHandler.AddNotification: Removing 'old' notification: " + n.Title);
+                                Logger.Info("NotificationHandler.AddNotification: Removing 'old' notification: " + n.Title);
                                 m_notificationList.Remove(n);
                                 n.Dispose();
                             }
@@ -162,7 +164,7 @@ namespace DUC40
                 // one can show.
                 if (tag != null && currentNotification != null && tag.Equals(currentNotification.Tag))
                 {
-                    ErrorLog.Log("NotificationHandler.AddNotification: Active notification will be killed - because incoming notification is more recent");
+                    Logger.Info("NotificationHandler.AddNotification: Active notification will be killed - because incoming notification is more recent");
                     m_notificationInvisible.Set();
                 }
 
@@ -170,7 +172,7 @@ namespace DUC40
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
 
@@ -181,7 +183,7 @@ namespace DUC40
 
             try
             {
-                ErrorLog.Log("NotificationHandler.NotificationCycle: Starting...");
+                Logger.Info("NotificationHandler.NotificationCycle: Starting...");
                 // Reset on entry so Stop knows a cycle is active.
                 m_cycleStopped.Reset();
 
@@ -215,7 +217,7 @@ namespace DUC40
                                 }
                                 catch (Exception e)
                                 {
-                                    ErrorLog.Exception(e);
+                                    Logger.LogException(e);
                                 }
                             };
 
@@ -230,7 +232,7 @@ namespace DUC40
                                 }
                                 catch (Exception e)
                                 {
-                                    ErrorLog.Exception(e);
+                                    Logger.LogException(e);
                                 }
                             };
 
@@ -265,14 +267,14 @@ namespace DUC40
                                 // replaced, or Stop is called.
                                 if (!m_notificationInvisible.WaitOne(-1, false))
                                 {
-                                    ErrorLog.Log("NotificationHandler.NotificationCycle: Notifcation failed to compled");
+                                    Logger.Info("NotificationHandler.NotificationCycle: Notifcation failed to compled");
                                 }
 
                                 m_mainForm.Invoke(removeDelegate);
                             }
                             else
                             {
-                                ErrorLog.Log("NotificationHandler.NotificationCycle: Notification wasn't displayed.");
+                                Logger.Info("NotificationHandler.NotificationCycle: Notification wasn't displayed.");
                             }
 
                             m_currentNotification = null;
@@ -287,24 +289,24 @@ namespace DUC40
                         }
                         else
                         {
-                            ErrorLog.Log("NotificationHandler.NotificationCycle: Skipping notification, because a screensaver is active");   
+                            Logger.Info("NotificationHandler.NotificationCycle: Skipping notification, because a screensaver is active");   
                             Thread.Sleep(1000);
                         }
                     }
                     else
                     {
-                        ErrorLog.Log("NotificationHandler.NotificationCycle: Skipping notification, because a screensaver is active");
+                        Logger.Info("NotificationHandler.NotificationCycle: Skipping notification, because a screensaver is active");
                         Thread.Sleep(1000);
                     }
                 }
             }
             catch (Exception e)
             {
-                ErrorLog.Log(e.Message);
+                Logger.Info(e.Message);
             }
             finally
             {
-                ErrorLog.Log("NotificationHandler.NotificationCycle: Stopping...");
+                Logger.Info("NotificationHandler.NotificationCycle: Stopping...");
                 // Registered again before the signal below so a notification added during shutdown
                 // still starts a new cycle. StartNotificationThread does nothing once m_running is
                 // false.
@@ -324,7 +326,7 @@ namespace DUC40
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
 
@@ -341,7 +343,7 @@ namespace DUC40
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
 
@@ -354,12 +356,12 @@ namespace DUC40
 
             try
             {
-                ErrorLog.Log("MainNotifyIcon_BalloonTipShown");
+                Logger.Info("MainNotifyIcon_BalloonTipShown");
                 m_balloonTipDisplayed.Set();
             }
             catch (Exception e2)
             {
-                ErrorLog.Exception(e2);
+                Logger.LogException(e2);
             }
         }
 
@@ -372,12 +374,12 @@ namespace DUC40
 
             try
             {
-                ErrorLog.Log("MainNotifyIcon_BalloonTipClosed");
+                Logger.Info("MainNotifyIcon_BalloonTipClosed");
                 m_notificationInvisible.Set();
             }
             catch (Exception e2)
             {
-                ErrorLog.Exception(e2);
+                Logger.LogException(e2);
             }
         }
 
@@ -393,7 +395,7 @@ namespace DUC40
             Notification n = m_currentNotification;
             try
             {
-                ErrorLog.Log("MainNotifyIcon_BalloonTipClicked");
+                Logger.Info("MainNotifyIcon_BalloonTipClicked");
                 m_notificationInvisible.Set();
 
                 m_mainForm.ShowAndRemoveFromSystemTray();
@@ -404,7 +406,7 @@ namespace DUC40
             }
             catch (Exception e2)
             {
-                ErrorLog.Exception(e2);
+                Logger.LogException(e2);
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using Annotations;
+using ClientSupport;
 
 namespace DUC40
 {
@@ -20,12 +21,12 @@ namespace DUC40
                 }
                 else
                 {
-                    ErrorLog.Log("OpenWebsite: refused non-web URL: " + url);
+                    Logger.Info("OpenWebsite: refused non-web URL: " + url);
                 }
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
 
@@ -37,7 +38,7 @@ namespace DUC40
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
     }

@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.ComponentModel;
 using Annotations;
 using App;
+using ClientSupport;
 
 namespace DUC40 //avoid namespace conflicts
 {
@@ -99,7 +100,7 @@ namespace DUC40 //avoid namespace conflicts
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
 
@@ -132,7 +133,7 @@ namespace DUC40 //avoid namespace conflicts
             }
             catch (Exception e)
             {
-                ErrorLog.Exception(e);
+                Logger.LogException(e);
             }
         }
 

@@ -6,12 +6,13 @@ using ducapi;
 
 using Annotations;
 using App;
+using ClientSupport;
 
 namespace DUC40.Forms
 {
   /// <summary>
   /// Sign-in dialog that registers the client through DucClientInfo.RegisterAsync and saves the
-  /// result to AppSettings. DialogResult is OK only after a successful registration.
+  /// result to RegistrySettings. DialogResult is OK only after a successful registration.
   /// </summary>
   public class LoginForm : Form
   {
@@ -305,7 +306,7 @@ namespace DUC40.Forms
       // busy guard.
       this.btOK.EnterPressed += OnEnterPressed;
 
-      this.lbVersion.Text = AppInfo.D;
+      this.lbVersion.Text = ServiceConstants.Version;
 
       // The label stays visible but empty, so later status and error text appears without another
       // visibility change.
@@ -347,7 +348,7 @@ namespace DUC40.Forms
       }
       catch(Exception ex)
       {
-        ErrorLog.A(ex);
+        Logger.LogException(ex);
       }
 
       base.OnLoad(e);
@@ -382,7 +383,7 @@ namespace DUC40.Forms
       }
       catch(Exception ex)
       {
-        ErrorLog.A(ex);
+        Logger.LogException(ex);
       }
 
       base.OnClosing(e);
@@ -410,8 +411,8 @@ namespace DUC40.Forms
           this.clientInfo.RegisterAsync(
               this.tbEmail.Text,
               this.tbPass.Text,
-              AppSettings.H(),
-              AppSettings.I(),
+              RegistrySettings.GetDetectIpRemotely(),
+              RegistrySettings.GetUseAlternativeRemoteIPDetect(),
               RegisterResultCallback);
         }
         else
@@ -424,7 +425,7 @@ namespace DUC40.Forms
       }
       catch(Exception ex)
       {
-        ErrorLog.A(ex);
+        Logger.LogException(ex);
       }
     }
 
@@ -450,19 +451,19 @@ namespace DUC40.Forms
             // When the username differs from the saved one (compared case-insensitively), the
             // stored value is reset and the client info is cleared before the new identity is
             // saved.
-            if(!string.Equals(AppSettings.f(), this.tbEmail.Text, StringComparison.OrdinalIgnoreCase))
+            if(!string.Equals(RegistrySettings.GetUserName(), this.tbEmail.Text, StringComparison.OrdinalIgnoreCase))
             {
-              AppSettings.C(string.Empty);
+              RegistrySettings.SetUpdateList(string.Empty);
               this.clientInfo.Clear();
             }
-            AppSettings.c(this.tbEmail.Text);
-            AppSettings.D(this.clientInfo.ClientId);
-            AppSettings.d(this.clientInfo.A());
+            RegistrySettings.SetUserName(this.tbEmail.Text);
+            RegistrySettings.SetClientId(this.clientInfo.ClientId);
+            RegistrySettings.SetClientKey(this.clientInfo.GetClientKey());
 
-            AppSettings.b(string.Empty);
-            AppSettings.b(0);
+            RegistrySettings.SetSettingsPassword(string.Empty);
+            RegistrySettings.SetLastNotice(0);
 
-            AppSettings.A(0);
+            RegistrySettings.SetLastAlert(0);
 
             // Cleared before Close so OnClosing does not ask for confirmation.
             this.loginRequired = false;
@@ -471,7 +472,7 @@ namespace DUC40.Forms
             break;
           }
 
-          case RegisterResult.Disabled:
+          case RegisterResult.Banned:
           {
             this.ShowError = true;
             this.lbLoginStatus.Text = "These registration credentials are disabled.";
@@ -480,7 +481,7 @@ namespace DUC40.Forms
             break;
           }
 
-          case RegisterResult.Timeout:
+          case RegisterResult.TimedOut:
           {
             this.ShowError = true;
             this.lbLoginStatus.Text = "Request timed out";
@@ -502,18 +503,18 @@ namespace DUC40.Forms
       }
       catch(Exception ex)
       {
-        ErrorLog.A(ex);
+        Logger.LogException(ex);
       }
     }
 
     private void llSignUp_VisitUrl(object sender, LinkLabelLinkClickedEventArgs e)
     {
-      ProcessStart.OpenWebsite(MenuCatalog.FindItem("newuser").C());
+      ProcessStart.OpenWebsite(MenuCatalog.FindItem("newuser").Link);
     }
 
     private void llForgotPass_VisitUrl(object sender, LinkLabelLinkClickedEventArgs e)
     {
-      ProcessStart.OpenWebsite(MenuCatalog.FindItem("forgotuser").C());
+      ProcessStart.OpenWebsite(MenuCatalog.FindItem("forgotuser").Link);
     }
 
     private void LoginForm_Load(object sender, EventArgs e)

@@ -14,6 +14,7 @@ using ducapi;
 using Annotations;
 
 using DUC40.Properties;
+using ClientSupport;
 
 namespace DUC40.Forms
 {
@@ -66,21 +67,21 @@ namespace DUC40.Forms
 		{
 			try
 			{
-				ErrorLog.Debug(string.Format("UpdateServiceEnabled: {0}", enable));
+				Logger.Debug(string.Format("UpdateServiceEnabled: {0}", enable));
 				if (enable)
 				{
 					if (Utils.IsElevated())
 					{
-						ErrorLog.Debug("ServiceHelper.InstallAndStart: " + Assembly.GetExecutingAssembly().Location);
-						ServiceHelper.InstallAndStart(
-							AppInfo.ServiceName,
-							AppInfo.ServiceDescription,
-							Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + AppInfo.ServiceServiceExeName,
-							AppInfo.ServiceDisplayName);
+						Logger.Debug("ServiceUtility.InstallAndStart: " + Assembly.GetExecutingAssembly().Location);
+						ServiceUtility.InstallAndStart(
+							ServiceConstants.ServiceName,
+							ServiceConstants.ServiceDescription,
+							Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + ServiceConstants.ExecutableFileName,
+							ServiceConstants.DisplayName);
 					}
 					else
 					{
-						ErrorLog.Debug("Shell32.RunAdminElevated: " + Assembly.GetExecutingAssembly().Location);
+						Logger.Debug("Shell32.RunAdminElevated: " + Assembly.GetExecutingAssembly().Location);
 						// Without elevation the install is handed to a new elevated copy of this
 						// executable, so its success or failure is not seen here.
 						Utils.RunAsAdmin(Assembly.GetExecutingAssembly().Location, "/serviceinstall");
@@ -94,7 +95,7 @@ namespace DUC40.Forms
 				{
 					if (Utils.IsElevated())
 					{
-						ServiceHelper.StopAndUninstall(AppInfo.ServiceName);
+						ServiceUtility.StopAndUninstall(ServiceConstants.ServiceName);
 					}
 					else
 					{
@@ -104,13 +105,13 @@ namespace DUC40.Forms
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 		}
 
 		private void SendSettingsToService ()
 		{
-			ErrorLog.Debug("SendSettingsToService");
+			Logger.Debug("SendSettingsToService");
 
 			// Runs off the UI thread because the wait below can last indefinitely; IsBackground
 			// lets the process exit while it is still waiting.
@@ -125,7 +126,7 @@ namespace DUC40.Forms
 			ServiceController svc = null;
 			try
 			{
-				ErrorLog.Debug("SendSettingsToServiceThreaded");
+				Logger.Debug("SendSettingsToServiceThreaded");
 
 				// Loops until the service reports Running, with no overall timeout or cancel; a
 				// service that is never installed keeps this background thread polling every 200
@@ -149,7 +150,7 @@ namespace DUC40.Forms
 							Thread.Sleep(200);
 						}
 
-						ErrorLog.Debug("SendSettingsToServiceThreaded: waiting...");
+						Logger.Debug("SendSettingsToServiceThreaded: waiting...");
 					}
 					catch (Exception)
 					{
@@ -160,23 +161,23 @@ namespace DUC40.Forms
 				// else branch is reached only if that invariant changes.
 				if (svc.Status == ServiceControllerStatus.Running)
 				{
-					ErrorLog.Debug("SendSettingsToServiceThreaded: Running!");
-					ServiceMessenger.PublishApiMessage(new DucSettingMessage("CID", AppSettings.GetCid(), true));
-					ServiceMessenger.PublishApiMessage(new DucSettingMessage("CKey", AppSettings.GetCKey(), true));
-					ServiceMessenger.PublishApiMessage(new DucSettingMessage("RemoteInterval", AppSettings.GetRemoteInterval()));
-					ServiceMessenger.PublishApiMessage(new DucSettingMessage("UpdateList", AppSettings.GetUpdateList(), true));
-					ServiceMessenger.PublishApiMessage(new DucSettingMessage("UseAlternativeRemoteIPDetect", AppSettings.GetUseAlternativeRemoteIpDetect()));
-					ServiceMessenger.PublishApiMessage(new DucSettingMessage("Adapter", AppSettings.GetAdapterId()));
-					ServiceMessenger.PublishApiMessage(new DucSettingMessage("DetectIpRemotely", AppSettings.GetDetectIpRemotely()));
+					Logger.Debug("SendSettingsToServiceThreaded: Running!");
+					ServiceMessenger.PublishApiMessage(new DucSettingMessage("CID", RegistrySettings.GetClientId(), true));
+					ServiceMessenger.PublishApiMessage(new DucSettingMessage("CKey", RegistrySettings.GetClientKey(), true));
+					ServiceMessenger.PublishApiMessage(new DucSettingMessage("RemoteInterval", RegistrySettings.GetRemoteInterval()));
+					ServiceMessenger.PublishApiMessage(new DucSettingMessage("UpdateList", RegistrySettings.GetUpdateList(), true));
+					ServiceMessenger.PublishApiMessage(new DucSettingMessage("UseAlternativeRemoteIPDetect", RegistrySettings.GetUseAlternativeRemoteIPDetect()));
+					ServiceMessenger.PublishApiMessage(new DucSettingMessage("Adapter", RegistrySettings.GetAdapter()));
+					ServiceMessenger.PublishApiMessage(new DucSettingMessage("DetectIpRemotely", RegistrySettings.GetDetectIpRemotely()));
 				}
 				else
 				{
-					ErrorLog.Debug("ERROR: Failed waiting for service to start...");
+					Logger.Debug("ERROR: Failed waiting for service to start...");
 				}
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 		}
 
@@ -205,7 +206,7 @@ namespace DUC40.Forms
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 			finally
 			{
@@ -236,7 +237,7 @@ namespace DUC40.Forms
 						{
 							if (ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
 							{
-								if (string.Equals(AppSettings.GetAdapterId(), ni.Id, StringComparison.OrdinalIgnoreCase))
+								if (string.Equals(RegistrySettings.GetAdapter(), ni.Id, StringComparison.OrdinalIgnoreCase))
 								{
 									selectedAdapterIndex = listIndex;
 								}
@@ -257,7 +258,7 @@ namespace DUC40.Forms
 				{
 					cbRefreshTime.Items.Add(s);
 				}
-				var remoteInterval = AppSettings.GetRemoteInterval();
+				var remoteInterval = RegistrySettings.GetRemoteInterval();
 				// Any stored interval other than 5, 10, 30 or 60 leaves no item selected.
 				switch (remoteInterval)
 				{
@@ -272,16 +273,16 @@ namespace DUC40.Forms
 				// The service can be switched only when running as administrator; the current
 				// install state is still shown either way.
 				cbEnableService.Enabled = CheckIfRunningAsAdmin();
-				cbUseAlternativeIpDetect.Checked = AppSettings.GetUseAlternativeRemoteIpDetect();
-				rbDetectLocally.Checked = !AppSettings.GetDetectIpRemotely();
-				rbDetectRemotely.Checked = AppSettings.GetDetectIpRemotely();
+				cbUseAlternativeIpDetect.Checked = RegistrySettings.GetUseAlternativeRemoteIPDetect();
+				rbDetectLocally.Checked = !RegistrySettings.GetDetectIpRemotely();
+				rbDetectRemotely.Checked = RegistrySettings.GetDetectIpRemotely();
 
 				//Populate the Logging Levels
 				cbLogLevel.Items.Clear();
 				cbLogLevel.Items.Add("Errors only");
 				cbLogLevel.Items.Add("Normal");
 				cbLogLevel.Items.Add("Verbose (debug)");
-				var ll = AppSettings.GetLogLevel();
+				var ll = RegistrySettings.GetLoggingLevel();
 				cbEnableLogging.Checked = ll > 0;
 				// Maps stored level to list index: 0 or 1 gives "Errors only", 2 gives "Normal",
 				// anything higher gives "Verbose (debug)". Level 0 only clears the checkbox.
@@ -290,7 +291,7 @@ namespace DUC40.Forms
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 			finally
 			{
@@ -317,7 +318,7 @@ namespace DUC40.Forms
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 			finally
 			{
@@ -334,7 +335,7 @@ namespace DUC40.Forms
 			{
 				foreach (var item in ServiceController.GetServices())
 				{
-					if (string.Equals(item.ServiceName, AppInfo.ServiceName, StringComparison.OrdinalIgnoreCase))
+					if (string.Equals(item.ServiceName, ServiceConstants.ServiceName, StringComparison.OrdinalIgnoreCase))
 					{
 						svc = item;
 						break;
@@ -343,7 +344,7 @@ namespace DUC40.Forms
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 			return svc;
 		}
@@ -358,7 +359,7 @@ namespace DUC40.Forms
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 
 			return installed;
@@ -382,7 +383,7 @@ namespace DUC40.Forms
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 		}
 
@@ -400,7 +401,7 @@ namespace DUC40.Forms
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 			finally
 			{
@@ -414,11 +415,11 @@ namespace DUC40.Forms
 			if (isBusy) return;
 			try
 			{
-				AppSettings.SetUseAlternativeRemoteIpDetect(cbUseAlternativeIpDetect.Checked);
+				RegistrySettings.SetUseAlternativeRemoteIPDetect(cbUseAlternativeIpDetect.Checked);
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 		}
 
@@ -438,11 +439,11 @@ namespace DUC40.Forms
 					case 3: interval = 60; break;
 				}
 
-				AppSettings.SetRemoteInterval(interval);
+				RegistrySettings.SetRemoteInterval(interval);
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 		}
 
@@ -461,11 +462,11 @@ namespace DUC40.Forms
 				// Choosing "Windows default" has no container item, so the id stays empty and both
 				// targets are cleared.
 				ClientInfo.PreferredAdapterId = id;
-				AppSettings.SetAdapterId(id);
+				RegistrySettings.SetAdapter(id);
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 		}
 
@@ -477,12 +478,12 @@ namespace DUC40.Forms
 				// is still loading.
 				if (Visible && rbDetectLocally.Checked)
 				{
-					AppSettings.SetDetectIpRemotely(false);
+					RegistrySettings.SetDetectIpRemotely(false);
 				}
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 		}
 
@@ -492,12 +493,12 @@ namespace DUC40.Forms
 			{
 				if (Visible && rbDetectRemotely.Checked)
 				{
-					AppSettings.SetDetectIpRemotely(true);
+					RegistrySettings.SetDetectIpRemotely(true);
 				}
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 		}
 
@@ -530,13 +531,13 @@ namespace DUC40.Forms
 						case 2: level = 3; break;
 					}
 				}
-				AppSettings.SetLogLevel(level);
-				ErrorLog.SetLogLevel((LogLevels)level);
+				RegistrySettings.SetLoggingLevel(level);
+				Logger.SetLevel((LogLevel)level);
 				cbLogLevel.Enabled = cbEnableLogging.Checked;
 			}
 			catch (Exception exc)
 			{
-				ErrorLog.Error(exc);
+				Logger.LogException(exc);
 			}
 		}
 
