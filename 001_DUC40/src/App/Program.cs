@@ -182,7 +182,7 @@ namespace App
                 RegistrySettings.SetScope(SettingsType.Application);
                 // The log level saved in settings is applied as the log opens, so settings must be
                 // loaded first.
-                Logger.Initialize(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\DNSto.me\\DUC\\logs", (LogLevel)RegistrySettings.GetLoggingLevel());
+                Logger.Initialize(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "DNSto.me", "DUC", "logs"), (LogLevel)RegistrySettings.GetLoggingLevel());
                 ServerSettings.LoadHostFromSettings();
 
                 Application.Run(new MainApplicationContext(startMaximized));

@@ -1196,7 +1196,8 @@ namespace DUC40
                 this.RefreshStatus();
                 if (_startHidden)
                 {
-                    MinimizeToTray();
+                    // Hidden once the form is shown, which would otherwise show it again.
+                    BeginInvoke(new MethodInvoker(MinimizeToTray));
                 }
                 notifyIcon1.Visible = true;
 

@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using App;
+using ClientSupport;
+using DUC40.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace DUC.Tests
+{
+    public class PreferencesFormTests
+    {
+        const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
+        static T Find<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true)[0];
+        }
+
+        [Fact]
+        public void OptionsAreSavedAndShownAgain()
+        {
+            RegistrySettings.SetScope(SettingsType.Application);
+            RegistrySettings.SetUseAlternativeRemoteIPDetect(false);
+            RegistrySettings.SetDetectIpRemotely(true);
+            RegistrySettings.SetLoggingLevel(0);
+            using (PreferencesForm prefs = new PreferencesForm())
+            {
+                prefs.Show();
+                Find<CheckBox>(prefs, "cbUseAlternativeIpDetect").Checked = true;
+                Find<RadioButton>(prefs, "rbDetectLocally").Checked = true;
+                Find<CheckBox>(prefs, "cbEnableLogging").Checked = true;
+                Find<ComboBox>(prefs, "cbLogLevel").SelectedIndex = 2;
+                prefs.Close();
+            }
+            Assert.Equal(3, RegistrySettings.GetLoggingLevel());
+            using (PreferencesForm prefs = new PreferencesForm())
+            {
+                Assert.True(Find<CheckBox>(prefs, "cbUseAlternativeIpDetect").Checked);
+                Assert.True(Find<RadioButton>(prefs, "rbDetectLocally").Checked);
+                Assert.True(Find<CheckBox>(prefs, "cbEnableLogging").Checked);
+                Assert.Equal(2, Find<ComboBox>(prefs, "cbLogLevel").SelectedIndex);
+            }
+            Logger.SetLevel(LogLevel.None);
+            RegistrySettings.SetLoggingLevel(0);
+            RegistrySettings.SetDetectIpRemotely(true);
+        }
+
+        [Fact]
+        public void StartAtLogonWritesAndRemovesTheRunValue()
+        {
+            // Windows always has this key; Mono's registry starts empty.
+            Registry.CurrentUser.CreateSubKey(RunKey).Close();
+            using (PreferencesForm prefs = new PreferencesForm())
+            {
+                CheckBox autoStart = Find<CheckBox>(prefs, "cbAppAutoStart");
+                autoStart.Checked = true;
+                using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
+                    Assert.EndsWith("TalroVex.exe\" /minimize", (string)run.GetValue("TalroVexDUCv1"));
+                autoStart.Checked = false;
+                using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
+                    Assert.Null(run.GetValue("TalroVexDUCv1"));
+            }
+        }
+    }
+
+    public class SwitchTests
+    {
+        static int RunTray(string args)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TalroVex.exe");
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false };
+            using (Process process = Process.Start(info))
+            {
+                Assert.True(process.WaitForExit(60000));
+                return process.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void ServiceStopWithNoServiceLeavesTheExitCodeAtZero()
+        {
+            Assert.Equal(0, RunTray("/servicestop"));
+        }
+
+        [Fact]
+        public void WaitForFilesReturnsOnceNothingIsHeldOpen()
+        {
+            string dir = TempDir.Create();
+            File.WriteAllText(Path.Combine(dir, "TalroVex.exe"), "old");
+            Assert.Equal(0, RunTray("/waitforfiles \"" + dir + "\""));
+        }
+
+        [Fact]
+        public void WaitForFileHandlesWaitsWhileAFileIsHeldOpen()
+        {
+            string dir = TempDir.Create();
+            string file = Path.Combine(dir, "ClientSupport.dll");
+            File.WriteAllText(file, "old");
+            using (FileStream held = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.False(ProcessUtils.WaitForFileHandles(dir, TimeSpan.FromMilliseconds(600)));
+                new Thread(() => { Thread.Sleep(300); held.Dispose(); }).Start();
+                Assert.True(ProcessUtils.WaitForFileHandles(dir, TimeSpan.FromSeconds(5)));
+            }
+        }
+    }
+}
