@@ -34,14 +34,24 @@ namespace DUC40.Forms
 
     private void _btOk_Click(object sender, EventArgs e)
     {
+      // A settings refresh may have replaced the hosts while the dialog was open, so the checks go
+      // to the client's current groups and hosts, found by name.
       for (int i = 0; i < _clbHosts.Items.Count; i++)
       {
         object item = ((ComboboxItemContainer)_clbHosts.Items[i]).Tag;
         bool update = _clbHosts.GetItemChecked(i);
         if (item is DucGroup)
-          ((DucGroup)item).Update = update;
+        {
+          foreach (DucGroup group in ClientInfo.Groups)
+            if (group.Name == ((DucGroup)item).Name)
+              group.Update = update;
+        }
         else
-          ((DucHost)item).Update = update;
+        {
+          foreach (DucHost host in ClientInfo.Hosts)
+            if (host.FullName == ((DucHost)item).FullName)
+              host.Update = update;
+        }
       }
       RegistrySettings.SetUpdateList(ClientInfo.HostsUpdateString);
       DialogResult = DialogResult.OK;
