@@ -209,7 +209,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         query = parse_qs(url.query, keep_blank_values=True)
         service = self.server.service
         try:
-            if host.startswith(("ip1.", "ip2.")):
+            if host in ("ip1." + service.server_host, "ip2." + service.server_host):
                 return self.reply(self.client_address[0])
             if host == "dnsto.me" and url.path.endswith("/manifest.json"):
                 return self.reply(self.server.manifest, "application/json")
@@ -267,12 +267,13 @@ def ipcast(sock):
 
 
 def make_credentials(state, names):
-    # A certificate for the served host names and a key that signs the manifest, made once.
+    # A certificate for the served host names and a key that signs the manifest, made once; its
+    # subject is unique, since trust stores find certificates by subject.
     os.makedirs(state, exist_ok=True)
     cert, key = os.path.join(state, "cert.pem"), os.path.join(state, "key.pem")
     if not os.path.exists(cert):
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "365",
-                        "-keyout", key, "-out", cert, "-subj", "/CN=DNSto.me DUC update server stand-in",
+                        "-keyout", key, "-out", cert, "-subj", "/CN=DNSto.me DUC update server stand-in " + secrets.token_hex(4),
                         "-addext", "subjectAltName=" + ",".join("DNS:" + n for n in names)],
                        check=True, capture_output=True)
     return cert, key

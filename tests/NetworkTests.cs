@@ -1,0 +1,137 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using ClientSupport;
+using ducapi;
+using Xunit;
+
+namespace DUC.Tests
+{
+    public class NetworkTests : IClassFixture<StandIn>
+    {
+        readonly StandIn standIn;
+
+        public NetworkTests(StandIn standIn)
+        {
+            this.standIn = standIn;
+        }
+
+        static DucClientInfo Registered(string user, string password)
+        {
+            DucClientInfo client = new DucClientInfo(null, null, "TalroVex", "tests", true, false);
+            Assert.Equal(RegisterResult.Success, client.Register(user, password, true, false));
+            return client;
+        }
+
+        [Fact]
+        public void RegistrationAcceptsGoodCredentialsAndRefusesWrongAndBanned()
+        {
+            DucClientInfo client = Registered("alice", "wonderland");
+            Assert.True(client.IsRegistered);
+            Assert.Equal(client.GetClientKey().ToLowerInvariant(), client.GetClientKey());
+            Assert.Equal(RegisterResult.ValidationFailed, new DucClientInfo(null, null, "TalroVex", "tests", true, false).Register("alice", "wrong", true, false));
+            Assert.Equal(RegisterResult.Banned, new DucClientInfo(null, null, "TalroVex", "tests", true, false).Register("mallory", "trouble", true, false));
+        }
+
+        [Fact]
+        public void SettingsAreParsedIntoDomainsHostsAndGroups()
+        {
+            DucClientInfo client = Registered("alice", "wonderland");
+            Assert.Equal(SettingsResult.Success, client.RefreshSettings());
+            Assert.Equal(new[] { "alice-home.test", "alice-lab.test" }, client.Domains.Select(d => d.Name));
+            Assert.Equal(DucDomainType.Plus, client.Domains[1].DomainType);
+            DucGroup home = client.Groups.Single();
+            Assert.Equal(new[] { "nas.alice-home.test", "cam.alice-home.test" }, home.Hosts.Select(h => h.FullName));
+            Assert.Equal(5, client.HostsCount);
+
+            Assert.Equal(SettingsResult.Success, Registered("carol", "nohosts").RefreshSettings());
+        }
+
+        [Fact]
+        public void ARequestSignedWithAnotherKeyIsRefused()
+        {
+            DucClientInfo client = Registered("bob", "builder");
+            DucClientInfo impostor = new DucClientInfo(client.ClientId, "0123456789abcdef", "TalroVex", "tests", false, false);
+            Assert.Equal(SettingsResult.BadPassword, impostor.RefreshSettings());
+        }
+
+        [Fact]
+        public void UpdateReportsUpdatedNoChangeAndAHostThatDoesNotExist()
+        {
+            DucClientInfo client = Registered("bob", "builder");
+            Assert.Empty(DnsApiClient.AddHost("probe", "bob-works.test", client, false));
+            client.RefreshSettings();
+            client.UpdateHostAndGroupUpdateStatus("h%5B%5D=shop.bob-works.test&h%5B%5D=probe.bob-works.test");
+
+            List<DucUpdateResult> results = new List<DucUpdateResult>();
+            Assert.True(client.Update(true, false, results));
+            Assert.All(results, r => Assert.Equal(UpdateResult.Updated, r.ResultCode));
+            Assert.Equal(2, results.Count);
+
+            Assert.Empty(DnsApiClient.RemoveHost("probe", "bob-works.test", Registered("bob", "builder"), false));
+            results.Clear();
+            client.HasUpdated = false;
+            Assert.True(client.Update(true, false, results));
+            Assert.Equal(UpdateResult.NoChange, results.Single(r => r.HostName == "shop.bob-works.test").ResultCode);
+            Assert.Equal(UpdateResult.NotResolved, results.Single(r => r.HostName == "probe.bob-works.test").ResultCode);
+        }
+
+        [Fact]
+        public void OnlyNoticesAndAlertsAboveTheLastIdsAreFetched()
+        {
+            DucClientInfo client = Registered("alice", "wonderland");
+            client.NoticeId = 1;
+            client.AlertId = 7;
+            Assert.True(client.RefreshNotices());
+            Assert.Equal(new[] { 2 }, client.Notices.Keys);
+            Assert.Empty(client.Alerts);
+        }
+
+        [Fact]
+        public void DomainsAreListedAndHostsAddedAndRemoved()
+        {
+            DucClientInfo client = Registered("alice", "wonderland");
+            Assert.True(client.RefreshAvailableDomains());
+            Assert.Equal(new[] { "alice-home.test", "alice-lab.test" }, client.AvailableDomains.Select(d => d.Name));
+
+            Assert.Empty(DnsApiClient.AddHost("extra", "alice-lab.test", client, false));
+            Assert.Contains("already exists", DnsApiClient.AddHost("extra", "alice-lab.test", client, false).Single());
+            client.RefreshSettings();
+            Assert.Contains(client.Hosts, h => h.FullName == "extra.alice-lab.test");
+
+            Assert.Empty(DnsApiClient.RemoveHost("extra", "alice-lab.test", client, false));
+            Assert.NotEmpty(DnsApiClient.RemoveHost("extra", "alice-lab.test", client, false));
+            client.RefreshSettings();
+            Assert.DoesNotContain(client.Hosts, h => h.FullName == "extra.alice-lab.test");
+        }
+
+        [Fact]
+        public void EchoAndIpcastDetectTheAddressAndEachFallsBackOnTheOther()
+        {
+            DucClientInfo client = Registered("alice", "wonderland");
+            ServerSettings.SetIpCastHost("127.0.0.1");
+            ServerSettings.SetPort(standIn.UdpPort);
+            try
+            {
+                IPAddress ip = null;
+                Assert.True(IpVerifier.CheckMultipleIps(client, true, ref ip));
+                Assert.Equal(IPAddress.Loopback, ip);
+
+                // The echo hosts are gone: the run falls back to ipcast.
+                ServerSettings.SetServerUrlList(new[] { "http://ip1.nowhere.example:8245" });
+                Assert.True(DnsApiClient.DetectRemoteIpWithFallback(client, false, out ip));
+                Assert.Equal(IPAddress.Loopback, ip);
+
+                // ipcast is gone as well: the run fails.
+                ServerSettings.SetIpCastHost("ipcast1.nowhere.example");
+                Assert.False(DnsApiClient.DetectRemoteIpWithFallback(client, true, out ip));
+            }
+            finally
+            {
+                ServerSettings.SetServerUrlList(null);
+                ServerSettings.SetIpCastHost(null);
+                ServerSettings.SetPort(8253);
+            }
+        }
+    }
+}
