@@ -19,6 +19,7 @@ namespace DUC.Tests
         public void SecureValueRoundTripsAndIsNotStoredAsPlainText()
         {
             RegistrySettings.SetScope(SettingsType.Application);
+            string saved = RegistrySettings.GetClientKey();
             string key = "key" + Guid.NewGuid().ToString("N");
             RegistrySettings.SetClientKey(key);
             Assert.Equal(key, RegistrySettings.GetClientKey());
@@ -29,14 +30,16 @@ namespace DUC.Tests
                 Assert.DoesNotContain(key, Encoding.UTF8.GetString(raw));
                 Assert.DoesNotContain(key, Encoding.Unicode.GetString(raw));
             }
+            RegistrySettings.SetClientKey(saved);
         }
 
         [Fact]
         public void PlainSettingRoundTrips()
         {
+            int saved = RegistrySettings.GetRemoteInterval();
             RegistrySettings.SetRemoteInterval(17);
             Assert.Equal(17, RegistrySettings.GetRemoteInterval());
-            RegistrySettings.SetRemoteInterval(5);
+            RegistrySettings.SetRemoteInterval(saved);
         }
     }
 

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using ClientSupport;
+using DUC40.Forms;
 using ducapi;
 using Xunit;
 
@@ -103,6 +106,32 @@ namespace DUC.Tests
             Assert.NotEmpty(DnsApiClient.RemoveHost("extra", "alice-lab.test", client, false));
             client.RefreshSettings();
             Assert.DoesNotContain(client.Hosts, h => h.FullName == "extra.alice-lab.test");
+        }
+
+        static List<string> RunWorker(ModifyHostsForm form, string handler, string host, string domain)
+        {
+            DoWorkEventArgs e = new DoWorkEventArgs(new Dictionary<string, string> { { "host", host }, { "domain", domain } });
+            typeof(ModifyHostsForm).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, e });
+            return (List<string>)e.Result;
+        }
+
+        [Fact]
+        public void ModifyHostsFormAddsAndRemovesHostsOnTheAccount()
+        {
+            DucClientInfo alice = Registered("alice", "wonderland");
+            using (ModifyHostsForm form = new ModifyHostsForm(alice))
+            {
+                Assert.Empty(RunWorker(form, "backgroundWorkerAdd_DoWork", "garage", "alice-home.test"));
+                Assert.Contains("already exists", RunWorker(form, "backgroundWorkerAdd_DoWork", "garage", "alice-home.test").Single());
+                alice.RefreshSettings();
+                Assert.Contains(alice.Hosts, h => h.FullName == "garage.alice-home.test");
+
+                Assert.Empty(RunWorker(form, "backgroundWorkerRemove_DoWork", "garage", "alice-home.test"));
+                alice.RefreshSettings();
+                Assert.DoesNotContain(alice.Hosts, h => h.FullName == "garage.alice-home.test");
+            }
+            // An account with no hosts opens the form with an empty removal list.
+            using (new ModifyHostsForm(Registered("carol", "nohosts"))) { }
         }
 
         [Fact]

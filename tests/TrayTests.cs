@@ -24,6 +24,8 @@ namespace DUC.Tests
         public void OptionsAreSavedAndShownAgain()
         {
             RegistrySettings.SetScope(SettingsType.Application);
+            bool alternative = RegistrySettings.GetUseAlternativeRemoteIPDetect(), remote = RegistrySettings.GetDetectIpRemotely();
+            int level = RegistrySettings.GetLoggingLevel();
             RegistrySettings.SetUseAlternativeRemoteIPDetect(false);
             RegistrySettings.SetDetectIpRemotely(true);
             RegistrySettings.SetLoggingLevel(0);
@@ -45,8 +47,9 @@ namespace DUC.Tests
                 Assert.Equal(2, Find<ComboBox>(prefs, "cbLogLevel").SelectedIndex);
             }
             Logger.SetLevel(LogLevel.None);
-            RegistrySettings.SetLoggingLevel(0);
-            RegistrySettings.SetDetectIpRemotely(true);
+            RegistrySettings.SetLoggingLevel(level);
+            RegistrySettings.SetDetectIpRemotely(remote);
+            RegistrySettings.SetUseAlternativeRemoteIPDetect(alternative);
         }
 
         [Fact]
@@ -63,6 +66,36 @@ namespace DUC.Tests
                 autoStart.Checked = false;
                 using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
                     Assert.Null(run.GetValue("TalroVexDUCv1"));
+            }
+        }
+    }
+
+    public class PasswordVerifyFormTests
+    {
+        static DialogResult Verify(string password)
+        {
+            using (PasswordVerifyForm form = new PasswordVerifyForm())
+            {
+                form.Show();
+                form.Controls.Find("_txtPassword", true)[0].Text = password;
+                ((Button)form.Controls.Find("_btOk", true)[0]).PerformClick();
+                return form.DialogResult;
+            }
+        }
+
+        [Fact]
+        public void OnlyTheStoredSettingsPasswordPasses()
+        {
+            string saved = RegistrySettings.GetSettingsPassword();
+            RegistrySettings.SetSettingsPassword("s3cret");
+            try
+            {
+                Assert.Equal(DialogResult.Cancel, Verify("wrong"));
+                Assert.Equal(DialogResult.OK, Verify("s3cret"));
+            }
+            finally
+            {
+                RegistrySettings.SetSettingsPassword(saved ?? string.Empty);
             }
         }
     }

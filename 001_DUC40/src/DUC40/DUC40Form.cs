@@ -71,6 +71,7 @@ namespace DUC40
         private bool _announcedDuc;
         private string _suggestedClientVersion;
         private ToolStripMenuItem flushLocalDNSToolStripMenuItem;
+        private ToolStripMenuItem addRemoveHostsToolStripMenuItem;
         private ToolStripMenuItem _checkforUpdatesToolStripMenuItem;
         private ToolStripSplitButton tsbNotices;
         private bool _shutdown;
@@ -142,6 +143,7 @@ namespace DUC40
             copyClientIDToolStripMenuItem = new ToolStripMenuItem();
             toolsToolStripMenuItem = new ToolStripMenuItem();
             flushLocalDNSToolStripMenuItem = new ToolStripMenuItem();
+            addRemoveHostsToolStripMenuItem = new ToolStripMenuItem();
             toolStripSeparator4 = new ToolStripSeparator();
             logsToolStripMenuItem = new ToolStripMenuItem();
             graphicalClientLogToolStripMenuItem = new ToolStripMenuItem();
@@ -286,7 +288,7 @@ namespace DUC40
             // 
             // toolsToolStripMenuItem
             // 
-            toolsToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { flushLocalDNSToolStripMenuItem, toolStripSeparator4, logsToolStripMenuItem });
+            toolsToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { addRemoveHostsToolStripMenuItem, flushLocalDNSToolStripMenuItem, toolStripSeparator4, logsToolStripMenuItem });
             toolsToolStripMenuItem.Name = "toolsToolStripMenuItem";
             toolsToolStripMenuItem.Size = new Size(48, 20);
             toolsToolStripMenuItem.Text = "&Tools";
@@ -297,6 +299,13 @@ namespace DUC40
             flushLocalDNSToolStripMenuItem.Size = new Size(159, 22);
             flushLocalDNSToolStripMenuItem.Text = "Flush Local DNS";
             flushLocalDNSToolStripMenuItem.Click += flushLocalDNSToolStripMenuItem_Click;
+            // 
+            // addRemoveHostsToolStripMenuItem
+            // 
+            addRemoveHostsToolStripMenuItem.Name = "addRemoveHostsToolStripMenuItem";
+            addRemoveHostsToolStripMenuItem.Size = new Size(159, 22);
+            addRemoveHostsToolStripMenuItem.Text = "Add/Remove Hosts";
+            addRemoveHostsToolStripMenuItem.Click += modifyHosts;
             // 
             // toolStripSeparator4
             // 

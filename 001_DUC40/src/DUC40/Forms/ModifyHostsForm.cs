@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using System.ComponentModel;
 using ducapi;
@@ -24,11 +25,13 @@ namespace DUC40.Forms
       // current state.
       ClientInfo.RefreshAvailableDomains();
       this._cboAddHost.Items.AddRange(ClientInfo.AvailableDomains.ToArray());
-      // Selecting index 0 assumes each list has at least one item.
-      this._cboAddHost.SelectedIndex = 0;
+      // The first item is selected where a list has one; an account may have no hosts yet.
+      if (this._cboAddHost.Items.Count > 0)
+        this._cboAddHost.SelectedIndex = 0;
 
       this._cboRemoveHost.Items.AddRange(ClientInfo.Hosts.ToArray());
-      this._cboRemoveHost.SelectedIndex = 0;
+      if (this._cboRemoveHost.Items.Count > 0)
+        this._cboRemoveHost.SelectedIndex = 0;
       _lblStatus.Text = string.Empty;
       // Hides the progress animation until a request starts. EnableUI shows it.
       DisableUI();
@@ -42,6 +45,22 @@ namespace DUC40.Forms
 
     private void backgroundWorkerAdd_DoWork(object sender, DoWorkEventArgs e)
     {
+      e.Result = WaitForHostAction(ClientInfo.AddHostAsync, (Dictionary<string, string>)e.Argument);
+    }
+
+    /// <summary>
+    /// Runs an add or a removal through the client and waits for the server's error list; the
+    /// client refreshes its settings after a success.
+    /// </summary>
+    private static List<string> WaitForHostAction(Action<string, string, AddOrRemoveHostsCallbackDelegate> action, Dictionary<string, string> args)
+    {
+      List<string> errors = null;
+      using (var done = new ManualResetEvent(false))
+      {
+        action(args["host"], args["domain"], delegate (List<string> result) { errors = result; done.Set(); });
+        done.WaitOne();
+      }
+      return errors;
     }
 
     /// <summary>
@@ -119,11 +138,12 @@ namespace DUC40.Forms
 
     private void backgroundWorkerRemove_DoWork(object sender, DoWorkEventArgs e)
     {
+      e.Result = WaitForHostAction(ClientInfo.RemoveHostAsync, (Dictionary<string, string>)e.Argument);
     }
 
     /// <summary>
     /// Completion of backgroundWorkerRemove. On success, the selected entry is removed and the
-    /// selection moves back to the first item.
+    /// selection moves back to the first item, if any.
     /// </summary>
     private void backgroundWorkerRemove_RunWorkerCompleted_1(object sender, RunWorkerCompletedEventArgs e)
     {
@@ -141,7 +161,7 @@ namespace DUC40.Forms
       else
       {
         _cboRemoveHost.Items.RemoveAt(this._cboRemoveHost.SelectedIndex);
-        _cboRemoveHost.SelectedIndex = 0;
+        _cboRemoveHost.SelectedIndex = _cboRemoveHost.Items.Count > 0 ? 0 : -1;
       }
       DisableUI();
       _lblStatus.Text = string.Empty;
