@@ -194,9 +194,10 @@ namespace DUC40
                 {
                     if (!WindowsMessaging.IsScreenSaverRunning())
                     {
-                        // Notifications are shown only within 20 seconds of the last screensaver
-                        // start; any other case logs, waits 1 s, and checks again.
-                        if (DateTime.Now.Subtract(WindowsMessaging.ScreenSaverLastStarted()).TotalSeconds < 20)
+                        // Notifications are shown only once at least 20 seconds have passed since
+                        // the screensaver was last seen; any other case logs, waits 1 s, and checks
+                        // again.
+                        if (DateTime.Now.Subtract(WindowsMessaging.ScreenSaverLastStarted()).TotalSeconds >= 20)
                         {
                             lock (m_notificationList)
                             {
