@@ -1108,7 +1108,7 @@ namespace DUC40
             }
             finally
             {
-                // After AccountDisabled, HandleUpdateFailure has disabled the host button, and it
+                // After BadPassword, HandleUpdateFailure has disabled the host button, and it
                 // must stay disabled. For every other result, the button disabled in
                 // RefreshSettings is re-enabled here.
                 if (result != SettingsResult.BadPassword)

@@ -219,7 +219,7 @@ namespace ClientSupport {
             try {
                 // A null value throws here and is only logged; nothing is written or cached.
                 valueType = value.GetType();
-                // Only user-scope changes with notify set go to V.A. This happens before the
+                // Only user-scope changes with notify set go to ServiceMessenger. This happens before the
                 // registry write, so the message is sent even if the write then fails.
                 if (notify && scope == SettingsType.Application)
                     ServiceMessenger.PublishApiMessage(new ducapi.DucSettingMessage(name, value, secure));

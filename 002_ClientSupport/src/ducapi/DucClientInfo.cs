@@ -212,7 +212,7 @@ namespace ducapi
             return clientKey;
         }
         /// <summary>
-        /// The key is registered with Log as a secret so it does not appear in log output.
+        /// The key is registered with Logger as a secret so it does not appear in log output.
         /// </summary>
         internal void SetClientKey(string value)
         {
@@ -937,7 +937,7 @@ namespace ducapi
             bool ipAddressChanged = false;
             try
             {
-                // The password is registered with Log before the request so it is masked in any
+                // The password is registered with Logger before the request so it is masked in any
                 // log written during registration.
                 Logger.AddRedaction(password);
 
