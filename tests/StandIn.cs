@@ -16,7 +16,10 @@ namespace DUC.Tests
         public StandIn()
         {
             string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
-            string state = TempDir.Create();
+            // The certificate is made and trusted once; the accounts start afresh on every run.
+            string state = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stand-in-state");
+            Directory.CreateDirectory(state);
+            File.Delete(Path.Combine(state, "state.json"));
             int port = FreePort(SocketType.Stream, ProtocolType.Tcp);
             UdpPort = FreePort(SocketType.Dgram, ProtocolType.Udp);
             server = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --port {1} --udp-port {2} --state \"{3}\"",
