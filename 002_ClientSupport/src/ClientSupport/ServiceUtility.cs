@@ -91,7 +91,7 @@ namespace ClientSupport
 
         public static void StopAndUninstall(string name)
         {
-            if (IsRunning(name) != ServiceStatus.StatusNotFound)
+            if (IsInstalled(name))
                 StopService(name);
             UninstallDUCService(name);
         }
