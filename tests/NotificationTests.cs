@@ -14,7 +14,7 @@ namespace DUC.Tests
 {
     public class NotificationTests
     {
-        static void Pump(Func<bool> until, int timeoutMs)
+        internal static void Pump(Func<bool> until, int timeoutMs)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!until() && watch.ElapsedMilliseconds < timeoutMs)

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using App;
 using ClientSupport;
+using DUC40;
 using DUC40.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -138,6 +139,35 @@ namespace DUC.Tests
                 Assert.False(ProcessUtils.WaitForFileHandles(dir, TimeSpan.FromMilliseconds(600)));
                 new Thread(() => { Thread.Sleep(300); held.Dispose(); }).Start();
                 Assert.True(ProcessUtils.WaitForFileHandles(dir, TimeSpan.FromSeconds(5)));
+            }
+        }
+    }
+
+    public class MainWindowTests
+    {
+        [Fact]
+        public void StartedHiddenTheWindowStaysShownAfterAHideAndAShow()
+        {
+            string id = RegistrySettings.GetClientId(), key = RegistrySettings.GetClientKey();
+            // Registered, so Load opens no registration dialog.
+            RegistrySettings.SetClientId("0123456789ab");
+            RegistrySettings.SetClientKey("0123456789abcdef");
+            DUC40Form form = new MainApplicationContext(true).MainWindow;
+            try
+            {
+                form.Show();
+                NotificationTests.Pump(() => !form.Visible, 10000);
+                Assert.False(form.Visible);
+                form.Close();
+                form.ShowAndRemoveFromSystemTray();
+                NotificationTests.Pump(() => !form.Visible, 2000);
+                Assert.True(form.Visible);
+            }
+            finally
+            {
+                form.ShutdownApplication();
+                RegistrySettings.SetClientId(id ?? string.Empty);
+                RegistrySettings.SetClientKey(key ?? string.Empty);
             }
         }
     }

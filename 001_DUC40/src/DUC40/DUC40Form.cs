@@ -77,6 +77,7 @@ namespace DUC40
         private bool _shutdown;
         private Mutex _mutex;
         private bool _startHidden;
+        private bool _loaded;
         private bool _updateIP;
         private DucClientInfo _client;
         private bool _stopped;
@@ -1197,6 +1198,13 @@ namespace DUC40
 
         protected override void OnLoad(EventArgs e)
         {
+            // Mono raises Load again whenever the handle is recreated, as when ShowInTaskbar
+            // changes; .NET raises it once per form, and the work below is meant to run once.
+            if (_loaded)
+            {
+                return;
+            }
+            _loaded = true;
             System.Net.IPAddress newip = default;
             IPAddress currentIp = default;
             try
@@ -1391,8 +1399,8 @@ namespace DUC40
             string todaysDate = DateTime.Now.ToString("yyyyMMdd");
             // The service writes one log per day, named with an eight-digit year-month-day stamp,
             // and only today's file is opened.
-            string bsPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
-                            @"\DNSto.me\DUC\logs\TalroVexDUC-" + todaysDate + ".log";
+            string bsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                            "DNSto.me", "DUC", "logs", "TalroVexDUC-" + todaysDate + ".log");
             ProcessStart.RunMe("notepad.exe", bsPath);
         }
 
