@@ -29,6 +29,11 @@ namespace App
             {
                 MainWindow.StartHidden = true;
             }
+            // The handle is made before the form is shown. Mono raises Load while it makes the
+            // handle and only then records the form's thread, so until Load returns InvokeRequired
+            // is false everywhere and the client's callbacks during Load's dialogs would run, and
+            // create controls, on their worker threads.
+            _ = MainForm.Handle;
 
             // The filter sees thread messages that have no window, such as the registered
             // broadcasts, before any control gets them.
