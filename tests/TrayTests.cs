@@ -145,15 +145,29 @@ namespace DUC.Tests
 
     public class MainWindowTests
     {
+        // Registered, so Load opens no registration dialog.
+        static void WithRegisteredWindow(bool startHidden, Action<DUC40Form> run)
+        {
+            string id = RegistrySettings.GetClientId(), key = RegistrySettings.GetClientKey();
+            RegistrySettings.SetClientId("0123456789ab");
+            RegistrySettings.SetClientKey("0123456789abcdef");
+            DUC40Form form = new MainApplicationContext(startHidden).MainWindow;
+            try
+            {
+                run(form);
+            }
+            finally
+            {
+                form.ShutdownApplication();
+                RegistrySettings.SetClientId(id ?? string.Empty);
+                RegistrySettings.SetClientKey(key ?? string.Empty);
+            }
+        }
+
         [Fact]
         public void StartedHiddenTheWindowStaysShownAfterAHideAndAShow()
         {
-            string id = RegistrySettings.GetClientId(), key = RegistrySettings.GetClientKey();
-            // Registered, so Load opens no registration dialog.
-            RegistrySettings.SetClientId("0123456789ab");
-            RegistrySettings.SetClientKey("0123456789abcdef");
-            DUC40Form form = new MainApplicationContext(true).MainWindow;
-            try
+            WithRegisteredWindow(true, form =>
             {
                 form.Show();
                 NotificationTests.Pump(() => !form.Visible, 10000);
@@ -162,13 +176,26 @@ namespace DUC.Tests
                 form.ShowAndRemoveFromSystemTray();
                 NotificationTests.Pump(() => !form.Visible, 2000);
                 Assert.True(form.Visible);
-            }
-            finally
+            });
+        }
+
+        // The client's callbacks during Load's dialogs (the first registration) come on worker
+        // threads and must be sent to the window's thread.
+        [Fact]
+        public void DuringLoadAWorkerThreadIsToldToInvoke()
+        {
+            WithRegisteredWindow(false, form =>
             {
-                form.ShutdownApplication();
-                RegistrySettings.SetClientId(id ?? string.Empty);
-                RegistrySettings.SetClientKey(key ?? string.Empty);
-            }
+                bool invokeRequired = false;
+                form.Load += (sender, e) =>
+                {
+                    Thread worker = new Thread(() => invokeRequired = form.InvokeRequired);
+                    worker.Start();
+                    worker.Join();
+                };
+                form.Show();
+                Assert.True(invokeRequired);
+            });
         }
     }
 }
