@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using App;
@@ -145,12 +147,12 @@ namespace DUC.Tests
 
     public class MainWindowTests
     {
-        // Registered, so Load opens no registration dialog.
-        static void WithRegisteredWindow(bool startHidden, Action<DUC40Form> run)
+        // Registered, Load opens no registration dialog; unregistered, it opens the first one.
+        static void WithWindow(bool registered, bool startHidden, Action<DUC40Form> run)
         {
             string id = RegistrySettings.GetClientId(), key = RegistrySettings.GetClientKey();
-            RegistrySettings.SetClientId("0123456789ab");
-            RegistrySettings.SetClientKey("0123456789abcdef");
+            RegistrySettings.SetClientId(registered ? "0123456789ab" : string.Empty);
+            RegistrySettings.SetClientKey(registered ? "0123456789abcdef" : string.Empty);
             DUC40Form form = new MainApplicationContext(startHidden).MainWindow;
             try
             {
@@ -167,7 +169,7 @@ namespace DUC.Tests
         [Fact]
         public void StartedHiddenTheWindowStaysShownAfterAHideAndAShow()
         {
-            WithRegisteredWindow(true, form =>
+            WithWindow(true, true, form =>
             {
                 form.Show();
                 NotificationTests.Pump(() => !form.Visible, 10000);
@@ -184,7 +186,7 @@ namespace DUC.Tests
         [Fact]
         public void DuringLoadAWorkerThreadIsToldToInvoke()
         {
-            WithRegisteredWindow(false, form =>
+            WithWindow(true, false, form =>
             {
                 bool invokeRequired = false;
                 form.Load += (sender, e) =>
@@ -196,6 +198,38 @@ namespace DUC.Tests
                 form.Show();
                 Assert.True(invokeRequired);
             });
+        }
+
+        // The first registration's callbacks add the alerts and notices it fetches while Load's
+        // dialog is open; cancelling that dialog still ends the program.
+        [Fact]
+        public void DuringTheFirstRegistrationNotificationsAreTakenAndCancellingExits()
+        {
+            FieldInfo running = typeof(NotificationHandler).GetField("m_running", BindingFlags.Static | BindingFlags.NonPublic);
+            bool runningDuringRegistration = false;
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    LoginForm login = Application.OpenForms.OfType<LoginForm>().FirstOrDefault();
+                    if (login != null)
+                    {
+                        timer.Stop();
+                        runningDuringRegistration = (bool)running.GetValue(null);
+                        // Past the confirmation box, as its Yes would be.
+                        typeof(LoginForm).GetField("loginRequired", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(login, false);
+                        login.Close();
+                    }
+                };
+                timer.Start();
+                WithWindow(false, false, form =>
+                {
+                    form.Show();
+                    Assert.True(form.IsDisposed);
+                });
+            }
+            Assert.True(runningDuringRegistration);
+            Assert.False((bool)running.GetValue(null));
         }
     }
 }

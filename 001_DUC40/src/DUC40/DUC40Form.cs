@@ -940,12 +940,14 @@ namespace DUC40
                     {
                         // An item is shown as a toast when its id is above the last one seen, or
                         // when it is flagged Ignore. Ignore items pop up on every refresh and
-                        // never advance the stored id.
+                        // never advance the stored id. The client's id moves on with the stored
+                        // one, so a second fetch that was already under way shows none again.
                         if (alert.Id > _client.AlertId || alert.Ignore)
                         {
                             if (!alert.Ignore)
                             {
                                 RegistrySettings.SetLastAlert(alert.Id);
+                                _client.AlertId = alert.Id;
                             }
                             NotificationHandler.AddNotification(alert.Title, alert.Text, ToolTipIcon.Info, 20000, alert, new EventHandler(notification_Click));
                         }
@@ -961,6 +963,7 @@ namespace DUC40
                             if (!notice.Ignore)
                             {
                                 RegistrySettings.SetLastNotice(notice.Id);
+                                _client.NoticeId = notice.Id;
                             }
                             NotificationHandler.AddNotification(notice.Title, notice.Text, ToolTipIcon.Info, 20000, notice, new EventHandler(notification_Click));
                         }
@@ -1217,6 +1220,9 @@ namespace DUC40
                     BeginInvoke(new MethodInvoker(MinimizeToTray));
                 }
                 notifyIcon1.Visible = true;
+                // Running before the first registration's dialog, whose callbacks already add
+                // the fetched alerts and notices.
+                NotificationHandler.Start(notifyIcon1, this);
 
                 _client.OnClientRegistered += _client_OnClientRegistered;
                 _client.OnIPAddressUpdated += _client_OnIPAddressUpdated;
@@ -1271,8 +1277,6 @@ namespace DUC40
                 // day after startup.
                 _lastNoticeCheck = DateTime.Now.Subtract(new TimeSpan(25, 59, 30));
                 this.RefreshStatus();
-
-                NotificationHandler.Start(notifyIcon1, this);
             }
             catch (Exception ex)
             {
