@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -26,6 +27,21 @@ namespace DUC.Tests
             return client;
         }
 
+        // Runs a request with the stand-in out of reach, as when the network is down.
+        static T Offline<T>(Func<T> request)
+        {
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+            try
+            {
+                return request();
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
+        }
+
         [Fact]
         public void RegistrationAcceptsGoodCredentialsAndRefusesWrongAndBanned()
         {
@@ -45,6 +61,10 @@ namespace DUC.Tests
             Assert.Equal(DucDomainType.Plus, client.Domains[1].DomainType);
             DucGroup home = client.Groups.Single();
             Assert.Equal(new[] { "nas.alice-home.test", "cam.alice-home.test" }, home.Hosts.Select(h => h.FullName));
+            Assert.Equal(5, client.HostsCount);
+
+            // A fetch that fails keeps the hosts the client has.
+            Assert.Equal(SettingsResult.Failed, Offline(client.RefreshSettings));
             Assert.Equal(5, client.HostsCount);
 
             Assert.Equal(SettingsResult.Success, Registered("carol", "nohosts").RefreshSettings());
@@ -129,6 +149,9 @@ namespace DUC.Tests
                 Assert.Empty(RunWorker(form, "backgroundWorkerRemove_DoWork", "garage", "alice-home.test"));
                 alice.RefreshSettings();
                 Assert.DoesNotContain(alice.Hosts, h => h.FullName == "garage.alice-home.test");
+
+                // A request that fails is an error, not an empty (successful) answer.
+                Assert.NotEmpty(Offline(() => RunWorker(form, "backgroundWorkerAdd_DoWork", "shed", "alice-home.test")));
             }
             // An account with no hosts opens the form with an empty removal list.
             using (new ModifyHostsForm(Registered("carol", "nohosts"))) { }

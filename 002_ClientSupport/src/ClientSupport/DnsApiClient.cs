@@ -302,6 +302,8 @@ namespace ClientSupport
             catch (Exception e)
             {
                 Logger.LogException(e);
+                // A request that failed is reported as an error, not as an empty (successful) list.
+                responseErrors.Add(e.Message);
             }
 
             return responseErrors;
@@ -345,6 +347,8 @@ namespace ClientSupport
             catch (Exception e)
             {
                 Logger.LogException(e);
+                // A request that failed is reported as an error, not as an empty (successful) list.
+                responseErrors.Add(e.Message);
             }
 
             return responseErrors;
@@ -712,7 +716,11 @@ namespace ClientSupport
                     }
                 }
 
-                client.SetHosts(hosts);
+                // Only a fetch that succeeded replaces the client's hosts; a failed one keeps them.
+                if (success == ducapi.SettingsResult.Success)
+                {
+                    client.SetHosts(hosts);
+                }
             }
 
             return success;
@@ -779,6 +787,11 @@ namespace ClientSupport
                                     foreach (string test in broken)
                                     {
                                         int split = test.IndexOf(":");
+                                        // A line that is not "host:code" carries no result.
+                                        if (split < 0)
+                                        {
+                                            continue;
+                                        }
                                         string split0 = test.Substring(0, split);
                                         if (Int32.TryParse(test.Substring(split + 1), out responseCode))
                                         {

@@ -36,8 +36,20 @@ namespace ClientSupport
 
                 // try every IP address for the specified service name
                 foreach (IPAddress address in Dns.GetHostEntry(server).AddressList) {
-                    socket.SendTo(request_data, new IPEndPoint(address, port));
-                    bytes_received = socket.Receive(buffer);
+                    // The socket and the A-record answer are IPv4 only.
+                    if (address.AddressFamily != AddressFamily.InterNetwork)
+                        continue;
+                    try
+                    {
+                        socket.SendTo(request_data, new IPEndPoint(address, port));
+                        bytes_received = socket.Receive(buffer);
+                    }
+                    catch (SocketException ex)
+                    {
+                        // No answer from this address (or it cannot be reached): try the next one.
+                        Logger.LogException(ex);
+                        continue;
+                    }
 
                     response_data = new byte[bytes_received];
                     Buffer.BlockCopy(buffer, 0, response_data, 0, bytes_received);

@@ -458,11 +458,13 @@ namespace ducapi
                 if (String.IsNullOrEmpty(hostsUpdateString))
                     hostsUpdateString = HostsUpdateString;
 
-                // Iterates hosts without taking its own lock. SetHosts calls this method while it
-                // already holds lock(hosts).
-                foreach (DucHost host in hosts)
+                // lock(hosts) is re-entrant, so SetHosts, which already holds it, can call this.
+                lock (hosts)
                 {
-                    host.Update = IsHostOrGroupInRequest( fieldname_host + host.FullName, hostsUpdateString);
+                    foreach (DucHost host in hosts)
+                    {
+                        host.Update = IsHostOrGroupInRequest( fieldname_host + host.FullName, hostsUpdateString);
+                    }
                 }
                 foreach (DucGroup group in Groups)
                 {
