@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using ClientSupport;
 using DUC40.Forms;
 using ducapi;
@@ -155,6 +157,54 @@ namespace DUC.Tests
             }
             // An account with no hosts opens the form with an empty removal list.
             using (new ModifyHostsForm(Registered("carol", "nohosts"))) { }
+        }
+
+        // The lists change by the entry each request was for, whatever is typed or selected while
+        // it runs.
+        [Fact]
+        public void ModifyHostsFormListsTheEntriesItsRequestsWereFor()
+        {
+            DucClientInfo bob = Registered("bob", "builder");
+            bob.RefreshSettings();
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                using (ModifyHostsForm form = new ModifyHostsForm(bob))
+                using (System.Windows.Forms.Timer confirm = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    // Answers the removal's question with OK.
+                    confirm.Tick += delegate
+                    {
+                        Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Remove?");
+                        if (box != null)
+                            box.DialogResult = DialogResult.OK;
+                    };
+                    confirm.Start();
+                    form.Show();
+                    Control name = form.Controls.Find("_txtAddHost", true)[0];
+                    ComboBox removal = (ComboBox)form.Controls.Find("_cboRemoveHost", true)[0];
+                    Func<string, bool> busy = worker => ((BackgroundWorker)typeof(ModifyHostsForm)
+                        .GetField(worker, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).IsBusy;
+                    Func<IEnumerable<string>> entries = () => removal.Items.Cast<object>().Select(i => i.ToString()).ToArray();
+
+                    name.Text = "garage";
+                    ((Button)form.Controls.Find("_btAddHost", true)[0]).PerformClick();
+                    name.Text = "attic";
+                    NotificationTests.Pump(() => !busy("backgroundWorkerAdd"), 10000);
+                    Assert.Equal(new[] { "garage.bob-works.test", "shop.bob-works.test" }, entries());
+
+                    removal.SelectedItem = "garage.bob-works.test";
+                    ((Button)form.Controls.Find("_btRemoveHost", true)[0]).PerformClick();
+                    removal.SelectedIndex = 1;
+                    NotificationTests.Pump(() => !busy("backgroundWorkerRemove"), 10000);
+                    Assert.Equal(new[] { "shop.bob-works.test" }, entries());
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
         }
 
         [Fact]

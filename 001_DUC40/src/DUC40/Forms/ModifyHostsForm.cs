@@ -16,6 +16,10 @@ namespace DUC40.Forms
   public class ModifyHostsForm : Form
   {
     DucClientInfo ClientInfo;
+    // The entries a running add and removal were asked for; the lists change by these, whatever
+    // is typed or selected by the time the request ends.
+    string _hostBeingAdded;
+    object _hostBeingRemoved;
 
     public ModifyHostsForm(DucClientInfo ducClientInfo)
     {
@@ -65,12 +69,13 @@ namespace DUC40.Forms
 
     /// <summary>
     /// Wired to backgroundWorkerAdd's completion. Messages returned by the worker are shown as an
-    /// error, and an empty list means the host was added. The new entry is built as host.domain, so
-    /// the remove list keeps the same format.
+    /// error, and an empty list means the host was added. The new entry was built as host.domain
+    /// when the add started, so the remove list keeps the same format.
     /// </summary>
     private void backgroundWorkerRemove_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
-      var results = e.Result as List<string>;
+      // A worker that failed, or gave no list, is reported as an error.
+      var results = e.Error != null ? new List<string> { e.Error.Message } : e.Result as List<string> ?? new List<string> { "No answer was received." };
       if (results.Count > 0)
       {
         var sb = new StringBuilder();
@@ -83,7 +88,7 @@ namespace DUC40.Forms
       }
       else
       {
-        _cboRemoveHost.Items.Add(this._txtAddHost.Text + "." + this._cboAddHost.Text);
+        _cboRemoveHost.Items.Add(_hostBeingAdded);
       }
       DisableUI();
       _lblStatus.Text = string.Empty;
@@ -99,6 +104,7 @@ namespace DUC40.Forms
           var args = new Dictionary<string, string>();
           args.Add("host", this._txtAddHost.Text);
           args.Add("domain", this._cboAddHost.Text);
+          _hostBeingAdded = this._txtAddHost.Text + "." + this._cboAddHost.Text;
           EnableUI();
           _lblStatus.Text = "Adding new host...";
           backgroundWorkerAdd.RunWorkerAsync(args);
@@ -129,6 +135,7 @@ namespace DUC40.Forms
           var args = new Dictionary<string, string>();
           args.Add("host", argHost);
           args.Add("domain", argDomain);
+          _hostBeingRemoved = this._cboRemoveHost.SelectedItem;
           EnableUI();
           _lblStatus.Text = "Removing host...";
           backgroundWorkerRemove.RunWorkerAsync(args);
@@ -142,12 +149,13 @@ namespace DUC40.Forms
     }
 
     /// <summary>
-    /// Completion of backgroundWorkerRemove. On success, the selected entry is removed and the
-    /// selection moves back to the first item, if any.
+    /// Completion of backgroundWorkerRemove. On success, the entry the removal was asked for is
+    /// removed and the selection moves back to the first item, if any.
     /// </summary>
     private void backgroundWorkerRemove_RunWorkerCompleted_1(object sender, RunWorkerCompletedEventArgs e)
     {
-      var results = e.Result as List<string>;
+      // A worker that failed, or gave no list, is reported as an error.
+      var results = e.Error != null ? new List<string> { e.Error.Message } : e.Result as List<string> ?? new List<string> { "No answer was received." };
       if (results.Count > 0)
       {
         var sb = new StringBuilder();
@@ -160,7 +168,7 @@ namespace DUC40.Forms
       }
       else
       {
-        _cboRemoveHost.Items.RemoveAt(this._cboRemoveHost.SelectedIndex);
+        _cboRemoveHost.Items.Remove(_hostBeingRemoved);
         _cboRemoveHost.SelectedIndex = _cboRemoveHost.Items.Count > 0 ? 0 : -1;
       }
       DisableUI();
