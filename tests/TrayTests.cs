@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -141,6 +142,35 @@ namespace DUC.Tests
                 Assert.False(ProcessUtils.WaitForFileHandles(dir, TimeSpan.FromMilliseconds(600)));
                 new Thread(() => { Thread.Sleep(300); held.Dispose(); }).Start();
                 Assert.True(ProcessUtils.WaitForFileHandles(dir, TimeSpan.FromSeconds(5)));
+            }
+        }
+    }
+
+    public class SpinnerTests
+    {
+        // Disposed with its window or on its own, the spinner stops its timer and is released; a
+        // larger spoke count draws every spoke.
+        [Fact]
+        public void TheSpinnerIsReleasedWhenDisposedAndDrawsEverySpokeOfALargerCount()
+        {
+            CircleProgressAnimControl spinner = new CircleProgressAnimControl();
+            using (Form form = new Form())
+            {
+                form.Controls.Add(spinner);
+                spinner.Enabled = true;
+            }
+            Assert.False(spinner.Enabled);
+            CircleProgressAnimControl alone = new CircleProgressAnimControl();
+            alone.Dispose();
+            Assert.True(alone.IsDisposed);
+
+            using (CircleProgressAnimControl larger = new CircleProgressAnimControl { Spokes = 12 })
+            using (Bitmap canvas = new Bitmap(40, 40))
+            using (Graphics g = Graphics.FromImage(canvas))
+            {
+                larger.PaintThis(g, new Rectangle(0, 0, 40, 40));
+                // The twelfth spoke points right from the centre (20, 19).
+                Assert.NotEqual(0, canvas.GetPixel(27, 19).A);
             }
         }
     }

@@ -193,7 +193,7 @@ namespace DUC40
 
 		private void DrawSpoke(Graphics graphics, PointF start, PointF end, Color color, int width)
 		{
-			using (Pen pen = new Pen((Brush)new SolidBrush(color), (float)width))
+			using (Pen pen = new Pen(color, (float)width))
 			{
 				pen.StartCap = LineCap.Round;
 				pen.EndCap = LineCap.Round;

@@ -106,10 +106,10 @@ namespace DUC40
 			set
 			{
 				spokes = value;
-				// Changing the count rebuilds the angles but not spokeColors. PaintThis indexes
-				// spokeColors up to spokes-1, so the colours must be recomputed, for example by
-				// setting Enabled or ProgressWheelColor, before the next paint.
+				// PaintThis indexes both spokeAngles and spokeColors up to spokes-1, so both are
+				// rebuilt for the new count.
 				this.ComputeAngles();
+				this.ComputeColors();
 			}
 		}
 
@@ -195,7 +195,7 @@ namespace DUC40
 			GC.SuppressFinalize((object)this);
 		}
 
-		protected virtual void Dispose(bool isDisposing)
+		protected override void Dispose(bool isDisposing)
 		{
 			if (!isDisposed & isDisposing)
 			{
@@ -210,6 +210,7 @@ namespace DUC40
 				spokeColors = null;
 				spokeAngles = null;
 			}
+			base.Dispose(isDisposing);
 		}
 
 		protected override void OnPaint(PaintEventArgs e)
@@ -331,6 +332,10 @@ namespace DUC40
 				// spokeAngles.
 				frameIndex = (frameIndex + 1) % spokes;
 				Invalidate();
+				if (animUpdate != null)
+				{
+					animUpdate((object)this, EventArgs.Empty);
+				}
 			}
 		}
 	}
