@@ -58,6 +58,35 @@ namespace DUC.Tests
             }
         }
 
+        // Where balloons are turned off the system never reports one shown: each is given up after
+        // its timeout, and the queue moves on.
+        [Fact]
+        public void ABalloonNeverReportedShownIsGivenUpAndTheQueueMovesOn()
+        {
+            using (DUC40Form form = new DUC40Form())
+            using (NotifyIcon icon = new NotifyIcon { Icon = DUC40.Properties.Resources.AppIcon(), Visible = true })
+            {
+                IntPtr handle = form.Handle;
+                NotificationHandler.Start(icon, form);
+                try
+                {
+                    icon.BalloonTipShown -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler),
+                        typeof(NotificationHandler).GetMethod("MainNotifyIcon_BalloonTipShown", BindingFlags.Static | BindingFlags.NonPublic));
+                    NotificationHandler.AddNotification("first", "not shown", ToolTipIcon.Info, 300, "a", null);
+                    NotificationHandler.AddNotification("second", "not shown", ToolTipIcon.Info, 300, "b", null);
+                    IEnumerable<Notification> queue = (IEnumerable<Notification>)typeof(NotificationHandler)
+                        .GetField("m_notificationList", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                    Func<bool> empty = () => { lock (queue) return !queue.Any(); };
+                    Pump(empty, 10000);
+                    Assert.True(empty());
+                }
+                finally
+                {
+                    NotificationHandler.Stop();
+                }
+            }
+        }
+
         [Fact]
         public void UpdateNewsIsAnnouncedOncePerRunAndOncePerVersion()
         {

@@ -79,6 +79,8 @@ namespace DUC40
                 }
 
                 m_running = false;
+                // The wait for new notifications ends with the handler; Start registers it again.
+                StopNotificationThread();
                 // Setting this releases a cycle that is blocked waiting for the current balloon to
                 // close.
                 m_notificationInvisible.Set();
@@ -243,16 +245,18 @@ namespace DUC40
                             // run.
                             m_mainForm.Invoke(ma);
 
+                            DateTime shownDeadline = DateTime.Now.AddMilliseconds(n.Timeout);
                             while (true)
                             {
-                                // Waits for BalloonTipShown, with no timeout while running, so the
-                                // cycle never waits on a balloon that Windows did not show.
+                                // Waits for BalloonTipShown for at most the balloon's own timeout,
+                                // so the cycle never waits forever on a balloon that Windows did
+                                // not show.
                                 if (m_balloonTipDisplayed.WaitOne(1, false)) //BalloonTipShown event occurred
                                 {
                                     aTipWasDisplayed = true;
                                     break;
                                 }
-                                else if (!m_running)
+                                else if (!m_running || DateTime.Now > shownDeadline)
                                 {
                                     break;
                                 }
