@@ -45,16 +45,18 @@ namespace App
                     entry.AppendLine(DateTime.UtcNow.ToString("o") + " DNSto.me startup/command failure");
                     // At most 8 exceptions along the InnerException chain are logged, which bounds
                     // the entry size.
-                    for (int depth = 0; exception != null && depth < 8; depth++, exception = exception.InnerException)
+                    // The chain is walked with its own variable, so the fallback folder logs it again.
+                    Exception current = exception;
+                    for (int depth = 0; current != null && depth < 8; depth++, current = current.InnerException)
                     {
-                        entry.AppendLine(exception.GetType().FullName + " HRESULT=0x" + exception.HResult.ToString("X8"));
-                        Win32Exception win32 = exception as Win32Exception;
+                        entry.AppendLine(current.GetType().FullName + " HRESULT=0x" + current.HResult.ToString("X8"));
+                        Win32Exception win32 = current as Win32Exception;
                         if (win32 != null)
                         {
                             entry.AppendLine("Win32Error=" + win32.NativeErrorCode.ToString());
                         }
 
-                        entry.AppendLine(exception.StackTrace);
+                        entry.AppendLine(current.StackTrace);
                     }
 
                     File.AppendAllText(path, entry.ToString());

@@ -225,8 +225,17 @@ namespace App
             }
 
             // A 1 ms wait returns at once if another copy holds the mutex. An abandoned mutex
-            // counts as acquired and would raise an exception here instead.
-            if (instanceMutex.WaitOne(1, true))
+            // counts as acquired: the wait raises an exception, and this copy holds it then.
+            bool acquired;
+            try
+            {
+                acquired = instanceMutex.WaitOne(1, true);
+            }
+            catch (AbandonedMutexException)
+            {
+                acquired = true;
+            }
+            if (acquired)
             {
                 return true;
             }

@@ -36,6 +36,7 @@ namespace DUC40
 					g.FillPath((Brush)brush, graphicsPath);
 				}
 				g.DrawPath(drawPen, graphicsPath);
+				graphicsPath.Dispose();
 			}
 			catch (Exception e)
 			{
@@ -64,6 +65,7 @@ namespace DUC40
 					g.FillPath((Brush)brush, graphicsPath);
 				}
 				g.DrawPath(drawPen, graphicsPath);
+				graphicsPath.Dispose();
 			}
 			catch (Exception e)
 			{

@@ -202,6 +202,7 @@ namespace DUC40
 			{
 				Logger.LogException(e2);
 			}
+			drawPen.Dispose();
 			base.OnPaint(e);
 		}
 

@@ -2123,8 +2123,9 @@ namespace DUC40
                 Logger.LogException(ex);
             }
             // The update check runs off the UI thread so the window stays responsive during the
-            // downloads of up to 15 s each.
+            // downloads of up to 15 s each. IsBackground lets the program exit while it runs.
             Thread thread = new Thread(ManualUpdateCheckWorker);
+            thread.IsBackground = true;
             thread.Start();
         }
 
@@ -2213,24 +2214,32 @@ namespace DUC40
                 Logger.LogException(ex);
             }
             // All UI changes run back on the UI thread. The menu item is re-enabled on every
-            // outcome, including exceptions caught above.
-            this.Invoke(new Action(delegate
+            // outcome, including exceptions caught above. If the window was closed meanwhile,
+            // Invoke throws, and that is only logged.
+            try
             {
-                try
+                this.Invoke(new Action(delegate
                 {
-                    tslStatus.Text = string.Format("{0}: {1}", DateTime.Now.ToShortTimeString(), resultText);
-                    tslStatus.ForeColor = available ? Palette.BorderColor : Color.Black;
-                    _checkforUpdatesToolStripMenuItem.Enabled = true;
-                    if (available)
+                    try
                     {
-                        ProcessStart.OpenWebsite(targetUrl);
+                        tslStatus.Text = string.Format("{0}: {1}", DateTime.Now.ToShortTimeString(), resultText);
+                        tslStatus.ForeColor = available ? Palette.BorderColor : Color.Black;
+                        _checkforUpdatesToolStripMenuItem.Enabled = true;
+                        if (available)
+                        {
+                            ProcessStart.OpenWebsite(targetUrl);
+                        }
                     }
-                }
-                catch (Exception ex)
-                {
-                    Logger.LogException(ex);
-                }
-            }));
+                    catch (Exception ex)
+                    {
+                        Logger.LogException(ex);
+                    }
+                }));
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex);
+            }
         }
 
         private void ComputeNextUpdateTime()

@@ -57,6 +57,8 @@ namespace DUC40 //avoid namespace conflicts
 
             try
             {
+                // Each Error entry makes a new image, so the one it replaces is released below.
+                Image previous = this.BackgroundImage;
                 switch (m_state)
                 {
                     case VisualStateEnum.Error:
@@ -96,6 +98,10 @@ namespace DUC40 //avoid namespace conflicts
                         break;
                     default:
                         break;
+                }
+                if (previous != null && previous != this.BackgroundImage)
+                {
+                    previous.Dispose();
                 }
             }
             catch (Exception e)
