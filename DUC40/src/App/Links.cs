@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Cache;
 using System.IO;
 using System.Threading;
-using Annotations;
 using DUC40;
 using ClientSupport;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Annotations;
 using DUC40;
 using ClientSupport;
 

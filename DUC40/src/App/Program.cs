@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading;
 using System.Diagnostics;
 using System.Linq;
-using Annotations;
 using ClientSupport;
 
 namespace App

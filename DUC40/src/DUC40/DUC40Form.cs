@@ -1,5 +1,4 @@
 using App;
-using Annotations;
 using DUC40.Forms;
 using DUC40.Properties;
 using System;

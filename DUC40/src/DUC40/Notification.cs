@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Annotations;
 using ClientSupport;
 
 namespace DUC40

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using Annotations;
 using App;
 using ClientSupport;
 

@@ -1,5 +1,4 @@
 using System;
-using Annotations;
 using ClientSupport;
 
 namespace DUC40

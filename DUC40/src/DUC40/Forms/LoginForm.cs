@@ -4,7 +4,6 @@ using System.Drawing;
 using System.ComponentModel;
 using ducapi;
 
-using Annotations;
 using App;
 using ClientSupport;
 

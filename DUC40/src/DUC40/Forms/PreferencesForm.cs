@@ -11,7 +11,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 using ducapi;
-using Annotations;
 
 using DUC40.Properties;
 using ClientSupport;
