@@ -36,10 +36,6 @@ namespace ducapi
         private const string fieldname_host = "h%5B%5D=";
         private const string fieldname_group = "g%5B%5D=";
 
-        private RegisterCallbackDelegate onClientRegisteredDelegate;
-        private EventHandler onIPAddressUpdatedDelegate;
-        private EventHandler onSettingsRefreshedDelegate;
-
         public bool HasUpdated
         {
             get
@@ -255,91 +251,9 @@ namespace ducapi
         private SortedList<int, DucNotice> notices = new SortedList<int, DucNotice>();
         private SortedList<int, DucAlert> alerts = new SortedList<int, DucAlert>();
 
-        /// <summary>
-        /// Lock-free add and remove: the new delegate is retried with CompareExchange until no
-        /// other thread has changed the field between the read and the write.
-        /// </summary>
-        public event RegisterCallbackDelegate OnClientRegistered
-        {
-            add
-            {
-                RegisterCallbackDelegate initialValue = onClientRegisteredDelegate;
-                RegisterCallbackDelegate previousValue;
-                do
-                {
-                    previousValue = initialValue;
-                    RegisterCallbackDelegate computedValue = (RegisterCallbackDelegate)Delegate.Combine(previousValue, value);
-                    initialValue = System.Threading.Interlocked.CompareExchange<RegisterCallbackDelegate>(
-                        ref onClientRegisteredDelegate, computedValue, previousValue);
-                } while (initialValue != previousValue);
-            }
-            remove
-            {
-                RegisterCallbackDelegate initialValue = onClientRegisteredDelegate;
-                RegisterCallbackDelegate previousValue;
-                do
-                {
-                    previousValue = initialValue;
-                    RegisterCallbackDelegate computedValue = (RegisterCallbackDelegate)Delegate.Remove(previousValue, value);
-                    initialValue = System.Threading.Interlocked.CompareExchange<RegisterCallbackDelegate>(
-                        ref onClientRegisteredDelegate, computedValue, previousValue);
-                } while (initialValue != previousValue);
-            }
-        }
-        public event EventHandler OnIPAddressUpdated
-        {
-            add
-            {
-                EventHandler initialValue = onIPAddressUpdatedDelegate;
-                EventHandler previousValue;
-                do
-                {
-                    previousValue = initialValue;
-                    EventHandler computedValue = (EventHandler)Delegate.Combine(previousValue, value);
-                    initialValue = System.Threading.Interlocked.CompareExchange<EventHandler>(
-                        ref onIPAddressUpdatedDelegate, computedValue, previousValue );
-                } while (initialValue != previousValue);
-            }
-            remove
-            {
-                EventHandler initialValue = onIPAddressUpdatedDelegate;
-                EventHandler previousValue;
-                do
-                {
-                    previousValue = initialValue;
-                    EventHandler computedValue = (EventHandler)Delegate.Remove( previousValue, value );
-                    initialValue = System.Threading.Interlocked.CompareExchange<EventHandler>(
-                        ref onIPAddressUpdatedDelegate, computedValue, previousValue);
-                } while ( initialValue != previousValue );
-            }
-        }
-        public event EventHandler OnSettingsRefreshed
-        {
-            add
-            {
-                EventHandler initialValue = onSettingsRefreshedDelegate;
-                EventHandler previousValue;
-                do
-                {
-                    previousValue = initialValue;
-                    EventHandler computedValue = (EventHandler)Delegate.Combine(previousValue, value);
-                    initialValue = System.Threading.Interlocked.CompareExchange<EventHandler>(
-                        ref onSettingsRefreshedDelegate, computedValue, previousValue);
-                } while (initialValue != previousValue);
-            }
-            remove
-            {
-                EventHandler initialValue = onSettingsRefreshedDelegate;
-                EventHandler previousValue;
-                do
-                {
-                    previousValue = initialValue;
-                    EventHandler computedValue = (EventHandler)Delegate.Remove(previousValue, value);
-                    initialValue = System.Threading.Interlocked.CompareExchange<EventHandler>(
-                        ref onSettingsRefreshedDelegate, computedValue, previousValue);
-                } while (initialValue != previousValue);
-            }
-        }
+        public event RegisterCallbackDelegate OnClientRegistered;
+        public event EventHandler OnIPAddressUpdated;
+        public event EventHandler OnSettingsRefreshed;
 
         private DucClientInfo() { }
 
@@ -974,9 +888,9 @@ namespace ducapi
         {
             try
             {
-                if (onIPAddressUpdatedDelegate != null)
+                if (OnIPAddressUpdated != null)
                 {
-                    onIPAddressUpdatedDelegate(this, EventArgs.Empty);
+                    OnIPAddressUpdated(this, EventArgs.Empty);
                 }
             }
             catch (Exception ex)
@@ -989,8 +903,8 @@ namespace ducapi
         {
             try
             {
-                if (onClientRegisteredDelegate != null)
-                    onClientRegisteredDelegate( result );
+                if (OnClientRegistered != null)
+                    OnClientRegistered( result );
             }
             catch (Exception ex)
             {
@@ -1002,8 +916,8 @@ namespace ducapi
         {
             try
             {
-                if (onSettingsRefreshedDelegate != null)
-                    onSettingsRefreshedDelegate(this, EventArgs.Empty);
+                if (OnSettingsRefreshed != null)
+                    OnSettingsRefreshed(this, EventArgs.Empty);
             }
             catch (Exception ex)
             {

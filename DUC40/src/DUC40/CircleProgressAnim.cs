@@ -25,7 +25,6 @@ namespace DUC40
 		private int frameIndex;
 		private Color[] spokeColors;
 		private double[] spokeAngles;
-		private EventHandler animUpdate;
 		private Color circleColor = Palette.AccentColor;
 
 		public bool Enabled
@@ -69,35 +68,7 @@ namespace DUC40
 			}
 		}
 
-		public event EventHandler AnimUpdate
-		{
-			// Lock-free add: retry until no other thread has replaced the delegate between the
-			// read and the swap.
-			add
-			{
-				EventHandler eventHandler = animUpdate;
-				EventHandler eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)(object)Delegate.Combine((Delegate)eventHandler2, (Delegate)value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref animUpdate, value2, eventHandler2);
-				}
-				while ((object)eventHandler != (object)eventHandler2);
-			}
-			remove
-			{
-				EventHandler eventHandler = animUpdate;
-				EventHandler eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)(object)Delegate.Remove((Delegate)eventHandler2, (Delegate)value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref animUpdate, value2, eventHandler2);
-				}
-				while ((object)eventHandler != (object)eventHandler2);
-			}
-		}
+		public event EventHandler AnimUpdate;
 
 		public CircleProgressAnim()
 		{
@@ -132,7 +103,7 @@ namespace DUC40
 					timer.Stop();
 					timer.Dispose();
 				}
-				animUpdate = null;
+				AnimUpdate = null;
 				timer = null;
 				spokeColors = null;
 				spokeAngles = null;
@@ -250,9 +221,9 @@ namespace DUC40
 			{
 				// The frame wraps at the spoke count, so it stays a valid start index in 0..8.
 				frameIndex = (frameIndex + 1) % 9;
-				if (animUpdate != null)
+				if (AnimUpdate != null)
 				{
-					animUpdate((object)this, EventArgs.Empty);
+					AnimUpdate((object)this, EventArgs.Empty);
 				}
 			}
 		}

@@ -21,7 +21,6 @@ namespace DUC40
 		private int frameIndex;
 		private Color[] spokeColors;
 		private double[] spokeAngles;
-		private EventHandler animUpdate;
 		private int spokes = 9;
 		private int innerRadius = 6;
 		private int spokeThickness = 4;
@@ -139,33 +138,7 @@ namespace DUC40
 			}
 		}
 
-		public event EventHandler AnimUpdate
-		{
-			add
-			{
-				EventHandler eventHandler = animUpdate;
-				EventHandler eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)(object)Delegate.Combine((Delegate)eventHandler2, (Delegate)value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref animUpdate, value2, eventHandler2);
-				}
-				while ((object)eventHandler != (object)eventHandler2);
-			}
-			remove
-			{
-				EventHandler eventHandler = animUpdate;
-				EventHandler eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)(object)Delegate.Remove((Delegate)eventHandler2, (Delegate)value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref animUpdate, value2, eventHandler2);
-				}
-				while ((object)eventHandler != (object)eventHandler2);
-			}
-		}
+		public event EventHandler AnimUpdate;
 
 		public CircleProgressAnimControl()
 		{
@@ -204,7 +177,7 @@ namespace DUC40
 					timer.Stop();
 					timer.Dispose();
 				}
-				animUpdate = null;
+				AnimUpdate = null;
 				timer = null;
 				spokeColors = null;
 				spokeAngles = null;
@@ -331,9 +304,9 @@ namespace DUC40
 				// spokeAngles.
 				frameIndex = (frameIndex + 1) % spokes;
 				Invalidate();
-				if (animUpdate != null)
+				if (AnimUpdate != null)
 				{
-					animUpdate((object)this, EventArgs.Empty);
+					AnimUpdate((object)this, EventArgs.Empty);
 				}
 			}
 		}

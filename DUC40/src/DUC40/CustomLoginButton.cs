@@ -16,7 +16,6 @@ namespace DUC40
 		private bool isHovered;
 		private bool isPressed;
 		private bool isFocused;
-		private EventHandler enterPressed;
 		private StringFormat textFormat = new StringFormat();
 		/// <summary>
 		/// The transparent 1-px pen still makes DrawRoundedRectangle inset by 1 px, so the normal
@@ -27,33 +26,7 @@ namespace DUC40
 		private Color gradientStart = Palette.FillColor;
 		protected Color _gradientEnd = Palette.DarkFillColor;
 
-		public event EventHandler EnterPressed
-		{
-			add
-			{
-				EventHandler eventHandler = enterPressed;
-				EventHandler eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)(object)Delegate.Combine((Delegate)eventHandler2, (Delegate)value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref enterPressed, value2, eventHandler2);
-				}
-				while ((object)eventHandler != (object)eventHandler2);
-			}
-			remove
-			{
-				EventHandler eventHandler = enterPressed;
-				EventHandler eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)(object)Delegate.Remove((Delegate)eventHandler2, (Delegate)value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref enterPressed, value2, eventHandler2);
-				}
-				while ((object)eventHandler != (object)eventHandler2);
-			}
-		}
+		public event EventHandler EnterPressed;
 
 		public CustomLoginButton()
 		{
@@ -76,9 +49,9 @@ namespace DUC40
 			{
 				// Enter is handled here directly; the base Panel's own Enter handling is not
 				// involved.
-				if (e.KeyCode == Keys.Return && enterPressed != null)
+				if (e.KeyCode == Keys.Return && EnterPressed != null)
 				{
-					enterPressed((object)this, EventArgs.Empty);
+					EnterPressed((object)this, EventArgs.Empty);
 				}
 			}
 			catch (Exception e2)

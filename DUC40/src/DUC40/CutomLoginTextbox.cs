@@ -21,7 +21,6 @@ namespace DUC40
 		/// </summary>
 		private bool userEnteredText;
 		private bool suppressTextChange;
-		private EventHandler enterPressed;
 		private Font textFont = new Font("Tahoma", 9.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
 		private string emptyText = "Username";
 
@@ -84,33 +83,7 @@ namespace DUC40
 			}
 		}
 
-		public event EventHandler EnterPressed
-		{
-			add
-			{
-				EventHandler eventHandler = enterPressed;
-				EventHandler eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)(object)Delegate.Combine((Delegate)eventHandler2, (Delegate)value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref enterPressed, value2, eventHandler2);
-				}
-				while ((object)eventHandler != (object)eventHandler2);
-			}
-			remove
-			{
-				EventHandler eventHandler = enterPressed;
-				EventHandler eventHandler2;
-				do
-				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)(object)Delegate.Remove((Delegate)eventHandler2, (Delegate)value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref enterPressed, value2, eventHandler2);
-				}
-				while ((object)eventHandler != (object)eventHandler2);
-			}
-		}
+		public event EventHandler EnterPressed;
 
 		public CutomLoginTextbox()
 		{
@@ -227,9 +200,9 @@ namespace DUC40
 		{
 			try
 			{
-				if (e.KeyCode == Keys.Return && enterPressed != null)
+				if (e.KeyCode == Keys.Return && EnterPressed != null)
 				{
-					enterPressed((object)this, EventArgs.Empty);
+					EnterPressed((object)this, EventArgs.Empty);
 				}
 			}
 			catch (Exception ex)
