@@ -89,7 +89,7 @@ namespace DUC40
 		public void Dispose()
 		{
 			Dispose(true);
-			GC.SuppressFinalize((object)this);
+			GC.SuppressFinalize(this);
 		}
 
 		protected virtual void Dispose(bool isDisposing)
@@ -119,16 +119,16 @@ namespace DUC40
 			try
 			{
 				// The centre sits one pixel above the middle of bounds.
-				PointF center = new PointF((float)(bounds.X + bounds.Width / 2), (float)(bounds.Y + bounds.Height / 2 - 1));
+				PointF center = new PointF(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2 - 1);
 				g.SmoothingMode = SmoothingMode.HighQuality;
 				// Starting at frameIndex shifts which angle gets spokeColors[0], so the shading
 				// pattern steps around the ring one spoke per tick.
-				int num = frameIndex;
-				for (int i = 0; i < 9; i++)
+				int spoke = frameIndex;
+				for (int i = 0; i < SpokeCount; i++)
 				{
-					num %= 9;
-					this.DrawSpoke(g, this.GetSpokePoint(center, 6, spokeAngles[num]), this.GetSpokePoint(center, 7, spokeAngles[num]), spokeColors[i], 4);
-					num++;
+					spoke %= SpokeCount;
+					DrawSpoke(g, GetSpokePoint(center, InnerRadius, spokeAngles[spoke]), GetSpokePoint(center, OuterRadius, spokeAngles[spoke]), spokeColors[i], SpokeWidth);
+					spoke++;
 				}
 			}
 			catch (Exception e)
@@ -140,30 +140,30 @@ namespace DUC40
 		private PointF GetSpokePoint(PointF center, int radius, double angle)
 		{
 			// Converts degrees to radians: 90 gives about 1.5708.
-			double num = 3.141592653589793 * angle / HalfCircle;
-			return new PointF(center.X + (float)radius * (float)Math.Cos(num), center.Y + (float)radius * (float)Math.Sin(num));
+			double radians = Math.PI * angle / HalfCircle;
+			return new PointF(center.X + radius * (float)Math.Cos(radians), center.Y + radius * (float)Math.Sin(radians));
 		}
 
 		private void ComputeAngles()
 		{
-			spokeAngles = this.GetAngles(9);
+			spokeAngles = GetAngles(SpokeCount);
 		}
 
 		private double[] GetAngles(int count)
 		{
-			double[] array = new double[count];
-			double num = 360.0 / (double)count;
+			double[] angles = new double[count];
+			double step = FullCircle / count;
 			for (int i = 0; i < count; i++)
 			{
 				// For 9 spokes the angles are 40, 80, …, 360. The first spoke is at 40, not 0.
-				array[i] = ((i != 0) ? (array[i - 1] + num) : num);
+				angles[i] = i != 0 ? angles[i - 1] + step : step;
 			}
-			return array;
+			return angles;
 		}
 
 		private void DrawSpoke(Graphics graphics, PointF start, PointF end, Color color, int width)
 		{
-			using (Pen pen = new Pen(color, (float)width))
+			using (Pen pen = new Pen(color, width))
 			{
 				pen.StartCap = LineCap.Round;
 				pen.EndCap = LineCap.Round;
@@ -181,38 +181,38 @@ namespace DUC40
 
 		private void ComputeColors()
 		{
-			spokeColors = this.GetColors(circleColor, timer.Enabled, 9);
+			spokeColors = GetColors(circleColor, timer.Enabled, SpokeCount);
 		}
 
 		private Color[] GetColors(Color color, bool shade, int shadedCount)
 		{
-			Color[] array = new Color[9];
-			byte b2 = 28;
-			byte b3 = 0;
-			for (int i = 0; i < 9; i++)
+			Color[] colors = new Color[SpokeCount];
+			byte alphaStep = 28;
+			byte alpha = 0;
+			for (int i = 0; i < SpokeCount; i++)
 			{
 				if (shade)
 				{
 					// With shadedCount 9, only index 0 keeps full alpha. The rest get alpha 28,
 					// 56, …, 224, and 8 × 28 stays under 255.
-					if (i == 0 || i < 9 - shadedCount)
+					if (i == 0 || i < SpokeCount - shadedCount)
 					{
-						array[i] = color;
+						colors[i] = color;
 						continue;
 					}
-					b3 += b2;
-					if (b3 > byte.MaxValue)
+					alpha += alphaStep;
+					if (alpha > byte.MaxValue)
 					{
-						b3 = byte.MaxValue;
+						alpha = byte.MaxValue;
 					}
-					array[i] = this.WithAlpha(color, (int)b3);
+					colors[i] = WithAlpha(color, alpha);
 				}
 				else
 				{
-					array[i] = color;
+					colors[i] = color;
 				}
 			}
-			return array;
+			return colors;
 		}
 
 		private void OnTimerTick(object sender, EventArgs e)
@@ -220,10 +220,10 @@ namespace DUC40
 			if (!isDisposed)
 			{
 				// The frame wraps at the spoke count, so it stays a valid start index in 0..8.
-				frameIndex = (frameIndex + 1) % 9;
+				frameIndex = (frameIndex + 1) % SpokeCount;
 				if (AnimUpdate != null)
 				{
-					AnimUpdate((object)this, EventArgs.Empty);
+					AnimUpdate(this, EventArgs.Empty);
 				}
 			}
 		}

@@ -84,14 +84,14 @@ namespace DUC40
 			{
 				// Translate, rotate, then translate back, so the image turns about its own centre
 				// rather than the top-left corner.
-				e.Graphics.TranslateTransform((float)(imageWidth / 2), (float)(imageHeight / 2));
-				e.Graphics.RotateTransform((float)angle);
-				e.Graphics.TranslateTransform((float)(-imageWidth / 2), (float)(-imageHeight / 2));
+				e.Graphics.TranslateTransform(imageWidth / 2, imageHeight / 2);
+				e.Graphics.RotateTransform(angle);
+				e.Graphics.TranslateTransform(-imageWidth / 2, -imageHeight / 2);
 				e.Graphics.CompositingQuality = CompositingQuality.HighQuality;
 				e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
 				e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
 				e.Graphics.CompositingMode = CompositingMode.SourceOver;
-				e.Graphics.DrawImage((Image)image, new Rectangle(0, 0, imageWidth, imageHeight));
+				e.Graphics.DrawImage(image, new Rectangle(0, 0, imageWidth, imageHeight));
 			}
 			catch (Exception e2)
 			{

@@ -164,7 +164,7 @@ namespace DUC40
 		public void Dispose()
 		{
 			Dispose(true);
-			GC.SuppressFinalize((object)this);
+			GC.SuppressFinalize(this);
 		}
 
 		protected override void Dispose(bool isDisposing)
@@ -199,18 +199,18 @@ namespace DUC40
 			}
 			try
 			{
-				PointF center = new PointF((float)(bounds.X + bounds.Width / 2), (float)(bounds.Y + bounds.Height / 2 - 1));
+				PointF center = new PointF(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2 - 1);
 				// Skips drawing when the count is zero or negative. GetColors and OnTimerTick
 				// divide or take a modulus by spokes, so spokes must stay positive.
 				if (spokes > 0)
 				{
 					g.SmoothingMode = SmoothingMode.HighQuality;
-					int num = frameIndex;
+					int spoke = frameIndex;
 					for (int i = 0; i < spokes; i++)
 					{
-						num %= spokes;
-						this.DrawSpoke(g, this.GetSpokePoint(center, innerRadius, spokeAngles[num]), this.GetSpokePoint(center, outerRadius, spokeAngles[num]), spokeColors[i], spokeThickness);
-						num++;
+						spoke %= spokes;
+						DrawSpoke(g, GetSpokePoint(center, innerRadius, spokeAngles[spoke]), GetSpokePoint(center, outerRadius, spokeAngles[spoke]), spokeColors[i], spokeThickness);
+						spoke++;
 					}
 				}
 			}
@@ -222,29 +222,29 @@ namespace DUC40
 
 		private PointF GetSpokePoint(PointF center, int radius, double angle)
 		{
-			double num = 3.141592653589793 * angle / 180.0;
-			return new PointF(center.X + (float)radius * (float)Math.Cos(num), center.Y + (float)radius * (float)Math.Sin(num));
+			double radians = Math.PI * angle / HalfCircle;
+			return new PointF(center.X + radius * (float)Math.Cos(radians), center.Y + radius * (float)Math.Sin(radians));
 		}
 
 		private void ComputeAngles()
 		{
-			spokeAngles = this.GetAngles(spokes);
+			spokeAngles = GetAngles(spokes);
 		}
 
 		private double[] GetAngles(int count)
 		{
-			double[] array = new double[count];
-			double num = 360.0 / (double)count;
+			double[] angles = new double[count];
+			double step = FullCircle / count;
 			for (int i = 0; i < count; i++)
 			{
-				array[i] = ((i != 0) ? (array[i - 1] + num) : num);
+				angles[i] = i != 0 ? angles[i - 1] + step : step;
 			}
-			return array;
+			return angles;
 		}
 
 		private void DrawSpoke(Graphics graphics, PointF start, PointF end, Color color, int width)
 		{
-			using (Pen pen = new Pen(color, (float)width))
+			using (Pen pen = new Pen(color, width))
 			{
 				pen.StartCap = LineCap.Round;
 				pen.EndCap = LineCap.Round;
@@ -262,38 +262,38 @@ namespace DUC40
 
 		private void ComputeColors()
 		{
-			spokeColors = this.GetColors(wheelColor, timer.Enabled, spokes);
+			spokeColors = GetColors(wheelColor, timer.Enabled, spokes);
 		}
 
 		private Color[] GetColors(Color color, bool shade, int shadedCount)
 		{
-			Color[] array = new Color[spokes];
+			Color[] colors = new Color[spokes];
 			// The step spreads alpha across the ring: 9 spokes gives 255/9 = 28 per spoke, up to
 			// 224.
-			byte b2 = (byte)(255 / spokes);
-			byte b3 = 0;
+			byte alphaStep = (byte)(255 / spokes);
+			byte alpha = 0;
 			for (int i = 0; i < spokes; i++)
 			{
 				if (shade)
 				{
 					if (i == 0 || i < spokes - shadedCount)
 					{
-						array[i] = color;
+						colors[i] = color;
 						continue;
 					}
-					b3 += b2;
-					if (b3 > byte.MaxValue)
+					alpha += alphaStep;
+					if (alpha > byte.MaxValue)
 					{
-						b3 = byte.MaxValue;
+						alpha = byte.MaxValue;
 					}
-					array[i] = this.WithAlpha(color, (int)b3);
+					colors[i] = WithAlpha(color, alpha);
 				}
 				else
 				{
-					array[i] = color;
+					colors[i] = color;
 				}
 			}
-			return array;
+			return colors;
 		}
 
 		private void OnTimerTick(object sender, EventArgs e)
@@ -306,7 +306,7 @@ namespace DUC40
 				Invalidate();
 				if (AnimUpdate != null)
 				{
-					AnimUpdate((object)this, EventArgs.Empty);
+					AnimUpdate(this, EventArgs.Empty);
 				}
 			}
 		}

@@ -51,7 +51,7 @@ namespace DUC40
 				// involved.
 				if (e.KeyCode == Keys.Return && EnterPressed != null)
 				{
-					EnterPressed((object)this, EventArgs.Empty);
+					EnterPressed(this, EventArgs.Empty);
 				}
 			}
 			catch (Exception e2)
@@ -135,7 +135,7 @@ namespace DUC40
 				}
 				ControlCommon.DrawRoundedRectangle(e.Graphics, bounds, 5, drawPen, gradientStart, gradientEnd);
 				// The text is centred in the full client rectangle, not the inset shape.
-				e.Graphics.DrawString(Text, Font, Brushes.White, (RectangleF)bounds, textFormat);
+				e.Graphics.DrawString(Text, Font, Brushes.White, bounds, textFormat);
 			}
 			catch (Exception e2)
 			{

@@ -113,7 +113,7 @@ namespace DUC40
 			textBox.Leave += new EventHandler(OnTextBoxLeave);
 			textBox.KeyDown += new KeyEventHandler(OnTextBoxKeyDown);
 			textBox.TextChanged += new EventHandler(OnTextBoxTextChanged);
-			Controls.Add((Control)textBox);
+			Controls.Add(textBox);
 		}
 
 		protected override void OnMouseDown(MouseEventArgs e)
@@ -145,9 +145,9 @@ namespace DUC40
 			{
 				if (textBox != null)
 				{
-					textBox.Width = ((Control)this).Width - 20;
+					textBox.Width = Width - 20;
 					// Centres the inner box vertically within the panel.
-					textBox.Top = (((Control)this).Height - textBox.Height) / 2;
+					textBox.Top = (Height - textBox.Height) / 2;
 				}
 			}
 			catch (Exception e)
@@ -202,7 +202,7 @@ namespace DUC40
 			{
 				if (e.KeyCode == Keys.Return && EnterPressed != null)
 				{
-					EnterPressed((object)this, EventArgs.Empty);
+					EnterPressed(this, EventArgs.Empty);
 				}
 			}
 			catch (Exception ex)
