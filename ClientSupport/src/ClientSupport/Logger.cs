@@ -16,38 +16,38 @@ namespace ClientSupport
         const int RETENTION = 4;
         // Once the day's file crosses the cap, further writes are dropped until the date rolls.
         const long DAY_CAP = 16L * 1024 * 1024;
-        static string F_DIR;
-        static string F_DAY;
-        static StreamWriter F_WRT;
-        static long F_SIZE;
-        static bool F_CAPPED;
+        static string logDirectory;
+        static string currentDay;
+        static StreamWriter writer;
+        static long daySize;
+        static bool dayCapped;
 
         static readonly object lck = new object();
-        static readonly HashSet<string> F_EXACT = new HashSet<string>(StringComparer.Ordinal);
-        static string F_PRE = "TalroVexDUC";
-        static LogLevel F_LVL = LogLevel.None;
-        static bool F_ARC = false;
+        static readonly HashSet<string> redactions = new HashSet<string>(StringComparer.Ordinal);
+        static string filePrefix = "TalroVexDUC";
+        static LogLevel currentLevel = LogLevel.None;
+        static bool archivePastDays = false;
         static readonly Regex RX_PASS = new Regex(@"(?i)(\bpass(word)?=)[^&\s\x22]*", RegexOptions.Compiled);
         static readonly Regex RX_CKEY = new Regex(@"(?i)(\b(ckey|key)=)[^&\s\x22]*", RegexOptions.Compiled);
         static readonly Regex RX_USER = new Regex(@"(?i)(\b(username|email)=)[^&\s\x22]*", RegexOptions.Compiled);
         static readonly Regex RX_HMAC = new Regex(@"HMAC\{[^}]*\}", RegexOptions.Compiled);
 
         // Past days are archived only while this is set.
-        public static bool IsEnabled()
+        public static bool IsArchivingEnabled()
         {
-            return F_ARC;
+            return archivePastDays;
         }
 
-        public static void SetEnabled(bool enabled)
+        public static void SetArchivingEnabled(bool enabled)
         {
-            F_ARC = enabled;
+            archivePastDays = enabled;
         }
 
         public static LogLevel GetLevel()
         {
             lock (lck)
             {
-                return F_LVL;
+                return currentLevel;
             }
         }
 
@@ -57,13 +57,13 @@ namespace ClientSupport
             {
                 try
                 {
-                    F_DIR = dir;
-                    F_LVL = level;
-                    CloseF();
-                    if (F_LVL == LogLevel.None)
+                    logDirectory = dir;
+                    currentLevel = level;
+                    CloseFile();
+                    if (currentLevel == LogLevel.None)
                         return;
-                    OpenF();
-                    WriteF(LogLevel.Info, "*** Logging started (level=" + F_LVL.ToString() + ") ***");
+                    OpenDayFile();
+                    AppendLine(LogLevel.Info, "*** Logging started (level=" + currentLevel.ToString() + ") ***");
                 }
                 catch
                 { }
@@ -76,9 +76,9 @@ namespace ClientSupport
             {
                 try
                 {
-                    if (F_WRT != null)
-                        WriteF(LogLevel.Info, "*** Logging stopped ***");
-                    CloseF();
+                    if (writer != null)
+                        AppendLine(LogLevel.Info, "*** Logging stopped ***");
+                    CloseFile();
                 }
                 catch
                 { }
@@ -89,19 +89,19 @@ namespace ClientSupport
         {
             lock (lck)
             {
-                if (F_LVL == level)
+                if (currentLevel == level)
                     return;
-                F_LVL = level;
+                currentLevel = level;
                 try
                 {
-                    if (F_LVL == LogLevel.None)
+                    if (currentLevel == LogLevel.None)
                     {
-                        CloseF();
+                        CloseFile();
                     }
-                    else if (F_DIR != null)
+                    else if (logDirectory != null)
                     {
-                        OpenF();
-                        WriteF(LogLevel.Info, "*** Log level changed to " + F_LVL.ToString() + " ***");
+                        OpenDayFile();
+                        AppendLine(LogLevel.Info, "*** Log level changed to " + currentLevel.ToString() + " ***");
                     }
                 }
                 catch
@@ -116,7 +116,7 @@ namespace ClientSupport
                 return;
             lock (lck)
             {
-                F_EXACT.Add(value);
+                redactions.Add(value);
             }
         }
 
@@ -158,38 +158,38 @@ namespace ClientSupport
             {
                 try
                 {
-                    if (F_LVL == LogLevel.None || level > F_LVL || F_DIR == null)
+                    if (currentLevel == LogLevel.None || level > currentLevel || logDirectory == null)
                         return;
-                    OpenF();
-                    WriteF(level, text);
+                    OpenDayFile();
+                    AppendLine(level, text);
                 }
                 catch
                 { }
             }
         }
 
-        static void WriteF(LogLevel level, string text)
+        static void AppendLine(LogLevel level, string text)
         {
-            if (F_WRT == null)
+            if (writer == null)
                 return;
 
             // The local day is full; drop this line until the date rolls.
-            if (F_SIZE >= DAY_CAP)
+            if (daySize >= DAY_CAP)
             {
-                if (!F_CAPPED)
+                if (!dayCapped)
                 {
-                    F_CAPPED = true;
+                    dayCapped = true;
                     string notice = FormatLine(LogLevel.Error, "Daily log size cap reached; suppressing further writes until tomorrow.");
-                    F_WRT.WriteLine(notice);
-                    F_WRT.Flush();
+                    writer.WriteLine(notice);
+                    writer.Flush();
                 }
                 return;
             }
 
-            string o = FormatLine(level, text);
-            F_WRT.WriteLine(o);
-            F_WRT.Flush();
-            F_SIZE += Encoding.UTF8.GetByteCount(o) + Environment.NewLine.Length;
+            string line = FormatLine(level, text);
+            writer.WriteLine(line);
+            writer.Flush();
+            daySize += Encoding.UTF8.GetByteCount(line) + Environment.NewLine.Length;
         }
 
         static string FormatLine(LogLevel level, string text)
@@ -215,7 +215,7 @@ namespace ClientSupport
             string[] exact;
             lock (lck)
             {
-                exact = F_EXACT.Count == 0 ? null : F_EXACT.ToArray();
+                exact = redactions.Count == 0 ? null : redactions.ToArray();
             }
             if (exact != null)
             {
@@ -226,46 +226,46 @@ namespace ClientSupport
         }
 
         // Opens the current local day's file, appending across the day; a new day closes the old file.
-        static void OpenF()
+        static void OpenDayFile()
         {
             string today = DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-            if (F_WRT != null && F_DAY == today)
+            if (writer != null && currentDay == today)
                 return;
-            CloseF();
+            CloseFile();
 
-            if (!Directory.Exists(F_DIR))
-                Directory.CreateDirectory(F_DIR);
-            FileStream dfs = new FileStream(Path.Combine(F_DIR, F_PRE + "-" + today + ".log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-            F_WRT = new StreamWriter(dfs, new UTF8Encoding(false));   // utf-8, no BOM
-            F_DAY = today;
-            F_SIZE = dfs.Length;
+            if (!Directory.Exists(logDirectory))
+                Directory.CreateDirectory(logDirectory);
+            FileStream stream = new FileStream(Path.Combine(logDirectory, filePrefix + "-" + today + ".log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+            writer = new StreamWriter(stream, new UTF8Encoding(false));   // utf-8, no BOM
+            currentDay = today;
+            daySize = stream.Length;
             // A fresh stream resets the per-day gate with it.
-            F_CAPPED = false;
+            dayCapped = false;
             PurgeOld(today);
         }
 
-        static void CloseF()
+        static void CloseFile()
         {
             try
             {
-                F_WRT?.Flush();
-                F_WRT?.Dispose();
+                writer?.Flush();
+                writer?.Dispose();
             }
             catch
             { }
-            F_WRT = null;
-            F_DAY = null;
-            F_SIZE = 0;
+            writer = null;
+            currentDay = null;
+            daySize = 0;
         }
 
         static void PurgeOld(string today)
         {
             try
             {
-                if (F_ARC)
+                if (archivePastDays)
                 {
                     // Compress each past day into an archive, once.
-                    foreach (string local in Directory.GetFiles(F_DIR, F_PRE + "-*.log"))
+                    foreach (string local in Directory.GetFiles(logDirectory, filePrefix + "-*.log"))
                     {
                         if (Path.GetFileName(local).IndexOf(today, StringComparison.Ordinal) >= 0)
                             continue;
@@ -282,8 +282,8 @@ namespace ClientSupport
                     }
                 }
 
-                string active = F_PRE + "-" + today + ".log";
-                List<string> candidates = Directory.GetFiles(F_DIR, F_PRE + "-*.log*")
+                string active = filePrefix + "-" + today + ".log";
+                List<string> candidates = Directory.GetFiles(logDirectory, filePrefix + "-*.log*")
                     .Where(p => !String.Equals(Path.GetFileName(p), active, StringComparison.OrdinalIgnoreCase))
                     .OrderBy(p => File.GetLastWriteTimeUtc(p)).ToList();
 
@@ -304,11 +304,11 @@ namespace ClientSupport
         {
             lock (lck)
             {
-                string dir = F_DIR;
+                string dir = logDirectory;
                 if (string.IsNullOrEmpty(dir))
                     return null;
                 string today = DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-                return Path.Combine(dir, F_PRE + "-" + today + ".log");
+                return Path.Combine(dir, filePrefix + "-" + today + ".log");
             }
         }
     }
