@@ -576,7 +576,7 @@ namespace ducapi
         }
 
 
-        public void RefreshAvailableDomainsAync( WaitCallback callback)
+        public void RefreshAvailableDomainsAsync( WaitCallback callback)
         {
             Thread thread = new Thread(delegate()
             {
@@ -833,9 +833,9 @@ namespace ducapi
             thread.Start();
         }
 
-        public RegisterResult Register(string userName, string password, bool detectIpRemotely, bool useAlternativeIpPort)
+        public RegisterResult Register(string userName, string password, bool detectIpRemotely, bool useAlternativeIpCheck)
         {
-            return Register( userName, password, detectIpRemotely, useAlternativeIpPort, true );
+            return Register( userName, password, detectIpRemotely, useAlternativeIpCheck, true );
         }
 
         /// <summary>

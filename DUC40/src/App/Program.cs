@@ -107,7 +107,7 @@ namespace App
 
             bool installService = false;
             bool uninstallService = false;
-            bool startMaximized = false;
+            bool startHidden = false;
             bool closeExisting = false;
 
             // Only the first recognised switch counts, because each branch breaks out of the loop;
@@ -118,9 +118,7 @@ namespace App
                 {
                     if (String.Equals(arg, "/MINIMIZE", StringComparison.OrdinalIgnoreCase))
                     {
-                        // The flag is named startMaximized but is passed on as the start-hidden
-                        // option and set by /MINIMIZE.
-                        startMaximized = true;
+                        startHidden = true;
                         break;
                     }
                     else if (String.Equals(arg, "/close", StringComparison.OrdinalIgnoreCase))
@@ -184,7 +182,7 @@ namespace App
                 Logger.Initialize(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "DNSto.me", "DUC", "logs"), (LogLevel)RegistrySettings.GetLoggingLevel());
                 ServerSettings.LoadHostFromSettings();
 
-                Application.Run(new MainApplicationContext(startMaximized));
+                Application.Run(new MainApplicationContext(startHidden));
 
                 Logger.Stop();
             }

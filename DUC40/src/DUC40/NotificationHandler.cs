@@ -207,7 +207,7 @@ namespace DUC40
                             }
 
                             aTipWasDisplayed = false;
-                            AnonymousDelegate ma = delegate()
+                            AnonymousDelegate showDelegate = delegate()
                             {
                                 try
                                 { 
@@ -242,7 +242,7 @@ namespace DUC40
                             m_notificationInvisible.Reset();
                             // ShowBalloonTip must run on the UI thread; Invoke blocks until it has
                             // run.
-                            m_mainForm.Invoke(ma);
+                            m_mainForm.Invoke(showDelegate);
 
                             DateTime shownDeadline = DateTime.Now.AddMilliseconds(n.Timeout);
                             while (true)

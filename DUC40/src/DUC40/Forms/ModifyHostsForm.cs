@@ -72,7 +72,7 @@ namespace DUC40.Forms
     /// error, and an empty list means the host was added. The new entry was built as host.domain
     /// when the add started, so the remove list keeps the same format.
     /// </summary>
-    private void backgroundWorkerRemove_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+    private void backgroundWorkerAdd_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
       // A worker that failed, or gave no list, is reported as an error.
       var results = e.Error != null ? new List<string> { e.Error.Message } : e.Result as List<string> ?? new List<string> { "No answer was received." };
@@ -152,7 +152,7 @@ namespace DUC40.Forms
     /// Completion of backgroundWorkerRemove. On success, the entry the removal was asked for is
     /// removed and the selection moves back to the first item, if any.
     /// </summary>
-    private void backgroundWorkerRemove_RunWorkerCompleted_1(object sender, RunWorkerCompletedEventArgs e)
+    private void backgroundWorkerRemove_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
       // A worker that failed, or gave no list, is reported as an error.
       var results = e.Error != null ? new List<string> { e.Error.Message } : e.Result as List<string> ?? new List<string> { "No answer was received." };
@@ -255,12 +255,12 @@ namespace DUC40.Forms
       // backgroundWorkerAdd
       // 
       this.backgroundWorkerAdd.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorkerAdd_DoWork);
-      this.backgroundWorkerAdd.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorkerRemove_RunWorkerCompleted);
+      this.backgroundWorkerAdd.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorkerAdd_RunWorkerCompleted);
       // 
       // backgroundWorkerRemove
       // 
       this.backgroundWorkerRemove.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorkerRemove_DoWork);
-      this.backgroundWorkerRemove.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorkerRemove_RunWorkerCompleted_1);
+      this.backgroundWorkerRemove.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorkerRemove_RunWorkerCompleted);
       // 
       // _lblStatus
       // 

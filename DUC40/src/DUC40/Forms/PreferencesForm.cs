@@ -446,7 +446,7 @@ namespace DUC40.Forms
 			}
 		}
 
-		private void NetworkAdatper_SelectedIndexChanged (object sender, EventArgs e)
+		private void NetworkAdapter_SelectedIndexChanged (object sender, EventArgs e)
 		{
 			if (isBusy) return;
 			var id = string.Empty;
@@ -704,7 +704,7 @@ namespace DUC40.Forms
 			this.cbNetworkAdapter.Name = "cbNetworkAdapter";
 			this.cbNetworkAdapter.Size = new System.Drawing.Size(384, 21);
 			this.cbNetworkAdapter.TabIndex = 2;
-			this.cbNetworkAdapter.SelectedIndexChanged += new System.EventHandler(this.NetworkAdatper_SelectedIndexChanged);
+			this.cbNetworkAdapter.SelectedIndexChanged += new System.EventHandler(this.NetworkAdapter_SelectedIndexChanged);
 			// 
 			// gbPremium
 			// 
