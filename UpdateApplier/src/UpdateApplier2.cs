@@ -114,7 +114,7 @@ namespace UpdateApplier
             if (File.Exists(trayExe))
             {
                 SessionLauncher.LaunchInSession(trayExe, "/close", Log);
-                Log("[Applier] Requested tray close; waiting on Global\\dnstomeducmutex.");
+                Log("[Applier] Requested tray close; waiting on " + MutexName + ".");
                 var sw = Stopwatch.StartNew();
                 // Polls for up to 12 s, every 300 ms. The tray has exited once the mutex can no
                 // longer be opened.
@@ -180,7 +180,7 @@ namespace UpdateApplier
             // The installed talrovexsvc must carry the target version before we declare success.
             try
             {
-                var fvi = FileVersionInfo.GetVersionInfo(Path.Combine(_install, "talrovexsvc.exe"));
+                var fvi = FileVersionInfo.GetVersionInfo(Path.Combine(_install, ServiceConstants.ExecutableFileName));
                 string pv = fvi.ProductVersion;
                 // Prefix match, so a target of "2.1" also accepts a ProductVersion of "2.1.0" or
                 // "2.10".

@@ -656,11 +656,11 @@ namespace DUC40
             {
                 foreach (App.MenuItem action in MenuCatalog.GetItems)
                 {
-                    if (action.Category == "tool")
+                    if (action.Category == MenuCatalog.ToolCategory)
                     {
                         ConfigureToolStripMenu(action, toolsToolStripMenuItem);
                     }
-                    else if (action.Category == "help")
+                    else if (action.Category == MenuCatalog.HelpCategory)
                     {
                         ConfigureToolStripMenu(action, helpToolStripMenuItem);
                     }
@@ -1256,7 +1256,7 @@ namespace DUC40
                 {
                     // initiallyOwned is true. Failure to create the mutex is logged and startup
                     // continues.
-                    _mutex = new Mutex(true, @"Global\" + "dnstomeducmutex");
+                    _mutex = new Mutex(true, @"Global\dnstomeducmutex");
                 }
                 catch (Exception ex)
                 {

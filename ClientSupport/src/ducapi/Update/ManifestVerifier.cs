@@ -3,14 +3,13 @@ using System.IO;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
+using ClientSupport;
 
 namespace ducapi.Update
 {
     public static class ManifestVerifier
     {
         public const string DefaultDownloadPageUrl = "https://evbevan.me/download";
-
-        const string PublicKeyXml = "<RSAKeyValue><Modulus>w93QWhuy+nU0UXVvD+MkenNCOmEDHdDjq57ZNchg/MOkhf7Tzc28aBSFgs2KK62TCu8IkfQSJ0JpYyYZBjGvH/v/RspfrlZwwU6ntExBeMRA9nyCrMPE02nVAVa4d9hDiyhTJsVmjCSB1PiBfFmCy9YwRcjE9LhXDLurBBHwcxSI2unJRhFR/OKU3HmZq3lTNAbtamuZv6+pBIuSCeYUiSHohBMw49Q7yXpR8xUgZuzsRKcJkXxfjUpeBpbT7KkrUu86XHZz7AvvlZUKSaRJwrOMDa6lZO+YneBDJyi6L/2oUw+N4jkMaO5zdnf2499vNTG4fVLLnnv5yRbVcn51dQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         // Only an absolute https address on the default port without user info is accepted.
         public static string GetDownloadPageUrl(UpdateManifest manifest)
@@ -29,7 +28,7 @@ namespace ducapi.Update
 
         public static bool VerifySignature(byte[] manifestBytes, byte[] signatureBytes)
         {
-            return VerifySignature(manifestBytes, signatureBytes, PublicKeyXml);
+            return VerifySignature(manifestBytes, signatureBytes, RsaKeyHolder.RsaPublicKeyXml);
         }
 
         public static bool VerifySignature(byte[] manifestBytes, byte[] signatureBytes, string publicKeyXml)
