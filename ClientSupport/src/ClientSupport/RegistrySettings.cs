@@ -232,7 +232,7 @@ namespace ClientSupport {
                     if (!string.IsNullOrEmpty(value as string)) {
                         lock (syncRoot) {
                             // valueType becomes byte[] below, so the cast to byte[] there needs
-                            // w.A to return a byte array.
+                            // SettingsProtection.Protect to return a byte array.
                             value = SettingsProtection.Protect(value as string, securedHash);
                         }
                     }

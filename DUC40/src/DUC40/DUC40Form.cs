@@ -1444,7 +1444,7 @@ namespace DUC40
             {
                 foreach (DucDomain domain in _client.Domains)
                 {
-                    // Any single domain above Standard makes the user premium. An enhanced client
+                    // Any single domain above Free makes the user premium. An enhanced client
                     // also counts, per the line below.
                     premium = domain.DomainType > DucDomainType.Free;
                     if (premium)

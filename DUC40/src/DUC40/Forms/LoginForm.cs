@@ -489,7 +489,7 @@ namespace DUC40.Forms
             break;
           }
 
-          // Any result other than Success, Disabled or Timeout is reported as bad credentials.
+          // Any result other than Success, Banned or TimedOut is reported as bad credentials.
           default:
           {
             this.ShowError = true;
