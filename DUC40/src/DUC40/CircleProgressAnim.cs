@@ -45,7 +45,7 @@ namespace DUC40
 						timer.Start();
 					}
 					frameIndex = 0;
-					this.ComputeColors();
+					ComputeColors();
 					return;
 				}
 				if (timer != null)
@@ -64,7 +64,7 @@ namespace DUC40
 			set
 			{
 				circleColor = value;
-				this.ComputeColors();
+				ComputeColors();
 			}
 		}
 
@@ -77,8 +77,8 @@ namespace DUC40
 			timer.Tick += new EventHandler(OnTimerTick);
 			// Colours are computed after the timer exists because ComputeColors reads
 			// timer.Enabled, which is false here, so the spokes start unshaded.
-			this.ComputeColors();
-			this.ComputeAngles();
+			ComputeColors();
+			ComputeAngles();
 		}
 
 		~CircleProgressAnim()

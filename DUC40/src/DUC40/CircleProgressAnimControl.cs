@@ -38,7 +38,7 @@ namespace DUC40
 				outerRadius = value;
 				// The radius setters only rebuild angles; the radii themselves are read at paint
 				// time.
-				this.ComputeAngles();
+				ComputeAngles();
 			}
 		}
 
@@ -51,7 +51,7 @@ namespace DUC40
 			set
 			{
 				innerRadius = value;
-				this.ComputeAngles();
+				ComputeAngles();
 			}
 		}
 
@@ -64,7 +64,7 @@ namespace DUC40
 			set
 			{
 				wheelColor = value;
-				this.ComputeColors();
+				ComputeColors();
 			}
 		}
 
@@ -106,8 +106,8 @@ namespace DUC40
 				spokes = value;
 				// PaintThis indexes both spokeAngles and spokeColors up to spokes-1, so both are
 				// rebuilt for the new count.
-				this.ComputeAngles();
-				this.ComputeColors();
+				ComputeAngles();
+				ComputeColors();
 			}
 		}
 
@@ -128,7 +128,7 @@ namespace DUC40
 					// The timer starts first so ComputeColors sees timer.Enabled true and applies
 					// shading.
 					frameIndex = 0;
-					this.ComputeColors();
+					ComputeColors();
 				}
 				else if (timer != null)
 				{
@@ -152,8 +152,8 @@ namespace DUC40
 			timer.Interval = 80;
 			timer.Tick += new EventHandler(OnTimerTick);
 			// The timer must exist before ComputeColors, which reads timer.Enabled.
-			this.ComputeColors();
-			this.ComputeAngles();
+			ComputeColors();
+			ComputeAngles();
 		}
 
 		~CircleProgressAnimControl()
